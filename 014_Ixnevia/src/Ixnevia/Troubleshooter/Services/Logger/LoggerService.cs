@@ -1,0 +1,108 @@
+using Ixnevia.Troubleshooter.Plugin;
+using Ixnevia.Troubleshooter.Plugin.Services;
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+
+namespace Ixnevia.Troubleshooter.Services.Logger {
+    public class LoggerService : ILoggerService
+    {
+        private StreamWriter sw;
+        private readonly string kNameOfLogPrefix = "ow-troubleshooter";
+
+        public LoggerService()
+        {
+            Initialize();
+        }
+
+        public void Initialize()
+        {
+            string logPath;
+            try
+            {
+                logPath = Path.Combine(
+                    Environment.GetFolderPath(
+                        Environment.SpecialFolder.LocalApplicationData),
+                    "Ixnevia",
+                    "Log");
+                
+                CreateLogFile(logPath);
+            }
+            catch (Exception e)
+            {
+                Error($"Error while initializing logger, {e}");
+                logPath = Directory.GetCurrentDirectory() + "\\logs";
+                CreateLogFile(logPath);
+            }
+           
+        }
+
+        private void CreateLogFile(string logPath)
+        {
+            var nameOfFile = $"{kNameOfLogPrefix}_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}";
+
+            if (!Directory.Exists(logPath))
+            {
+                Directory.CreateDirectory(logPath);
+            }
+
+            var logFileName = nameOfFile + ".log";
+            FileStream logFile = null;
+
+            logFile = new FileStream(
+                logPath + "\\" + logFileName,
+                FileMode.CreateNew);
+
+            sw = new StreamWriter(
+                logFile,
+                Encoding.UTF8,
+                512,
+                true);
+
+            LogoutInitialLines();
+        }
+
+        private void LogoutInitialLines()
+        {
+            var version = Assembly.GetEntryAssembly().GetName().Version.ToString();
+            this.Info("================== new session ==================");
+            this.Info("================== " + version + " ==================");
+        }
+
+        /// <summary>
+        /// logs a message to the log file
+        /// </summary>
+        /// <param name="message"></param>
+        /// <param name="type"></param>
+        public void Log(string message, string type)
+        {
+            var dt = string.Format(
+                "{0:dd/MM/yyyy hh:mm:ss}",
+                DateTime.Now);
+
+            var log = $"{dt} ({type}) - {message}";
+
+            //for saftey sake, closing the resource for immediate written logging
+            using (sw)
+            {
+                sw.WriteLine(log);
+            }
+        }
+
+        public void Error(string message)
+        {
+            this.Log(message, "ERROR");
+        }
+
+        public void Info(string message)
+        {
+            this.Log(message, "INFO");
+        }
+
+        public void Warn(string message)
+        {
+            this.Log(message, "WARN");
+        }
+    }
+}
