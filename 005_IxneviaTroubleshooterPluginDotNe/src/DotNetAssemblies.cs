@@ -10,6 +10,7 @@ using Ixnevia.Troubleshooter.Plugin.Event;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Plugin.Services.Logger;
 using Ixnevia.Troubleshooter.Services;
+using Ixnevia.Troubleshooter.Services.Analytics;
 using Ixnevia.Troubleshooter.Services.FileSystem;
 namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
 {
@@ -142,7 +143,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             // A plugin named "My Plugin" with component "RunFixAsync" gives
             // "My-Plugin.RunFixAsync".
             string eventType = $"{sender.Name.Replace(' ', '-')}.{component}";
-            _analyticsService.SendAnalytics((int)AnalyticTypes.TSHUnhandledExceptionOccurred, eventType, true);
+            _analyticsService.SendAnalytics((int)TrackingKinds.Exception, eventType, true);
         }
 
 
@@ -150,7 +151,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
         {
             // For example, "A.B.dll" is sent as "A_B_dll".
             string eventType = component.Replace('.', '_');
-            _analyticsService.SendAnalytics((int)AnalyticTypes.AssemblyPatch, eventType, true);
+            _analyticsService.SendAnalytics((int)TrackingKinds.MissingAssembelyPatched, eventType, true);
         }
 
 
@@ -160,7 +161,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             try
             { 
                 string eventType = string.Empty;
-                _analyticsService.SendAnalytics((int)AnalyticTypes.BrokenAssembly, eventType, true);
+                _analyticsService.SendAnalytics((int)TrackingKinds.BrokenAssembly, eventType, true);
                 return true;
             }
             catch
@@ -174,7 +175,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             try
             { 
                 string eventType = string.Empty;
-                _analyticsService.SendAnalytics((int)AnalyticTypes.MissingAssembelieNofification, eventType, true);
+                _analyticsService.SendAnalytics((int)TrackingKinds.MissingAssembly, eventType, true);
             
                 return true;
             }

@@ -12,9 +12,6 @@ using Ixnevia.Troubleshooter.Plugin;
 
 namespace Ixnevia.Troubleshooter.Services.DownloadHelper
 {
-    public delegate void
-        CronetDownloadProgressChangedEventHandler(object sender, CronetDownloadProgressChangedEventArgs e);
-
     /// <summary>
     /// WebClient-style wrapper over a Cronet request, allowing one request at a time.
     /// </summary>

@@ -83,10 +83,12 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
 
             var log = $"{dt} ({type}) - {message}";
 
-            //for saftey sake, closing the resource for immediate written logging
-            using (sw)
+            // Each line is written and flushed at once, so the file holds it even if the process
+            // ends; the writer stays open for the next line.
+            lock (sw)
             {
                 sw.WriteLine(log);
+                sw.Flush();
             }
         }
 

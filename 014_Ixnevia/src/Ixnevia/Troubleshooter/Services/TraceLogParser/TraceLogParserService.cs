@@ -1,5 +1,6 @@
 using Ixnevia.Troubleshooter.Plugin;
 using Ixnevia.Troubleshooter.Plugin.Services;
+using Ixnevia.Troubleshooter.Plugin.Services.Logger;
 using System;
 using System.Linq;
 using System.IO;

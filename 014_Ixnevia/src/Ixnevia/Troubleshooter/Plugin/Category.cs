@@ -1,0 +1,8 @@
+namespace Ixnevia.Troubleshooter.Plugin
+{
+    public enum Category
+    {
+        Ixnevia,
+        Game,
+    }
+}

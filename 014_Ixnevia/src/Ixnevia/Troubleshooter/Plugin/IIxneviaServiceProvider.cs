@@ -1,0 +1,7 @@
+namespace Ixnevia.Troubleshooter.Plugin
+{
+    public interface IIxneviaServiceProvider
+    {
+        T Resolve<T>();
+    }
+}

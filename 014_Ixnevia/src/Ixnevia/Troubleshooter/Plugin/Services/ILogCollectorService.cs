@@ -1,0 +1,7 @@
+namespace Ixnevia.Troubleshooter.Plugin.Services
+{
+    public interface ILogCollectorService
+    {
+        void CollectLogs(bool performRetry = false);
+    }
+}
