@@ -1,19 +1,247 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using Ionic.Zip;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Services;
+using Ixnevia.Troubleshooter.Services.EmbeddedResources;
+using Ixnevia.Troubleshooter.Services.FileSystem;
+using Ixnevia.Troubleshooter.Services.ProcessHelper;
+using Ixnevia.Troubleshooter.Services.RegistryHelper;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Ixnevia.Troubleshooter.Tests
 {
+    /// <summary>
+    /// The library's services, as ServiceProviderBootstrap hands them out.
+    /// </summary>
     public class LibraryTests
     {
+        private static T Resolve<T>() => ServiceProviderBootstrap.ServiceProvider.Resolve<T>();
+
         [Fact]
-        public void LoggerWritesEveryLine()
+        public void EveryServiceResolvesToOneSharedInstance()
         {
-            var logger = ServiceProviderBootstrap.ServiceProvider.Resolve<ILoggerService>();
-            logger.Info("first");
-            logger.Info("second");
+            Assert.Same(Resolve<ILoggerService>(), Resolve<ILoggerService>());
+            Assert.All(
+                new object[]
+                {
+                    Resolve<IAnalyticsService>(), Resolve<IFileSystemService>(), Resolve<IRegistryService>(),
+                    Resolve<IProcessHelperService>(), Resolve<ILogCollectorService>(), Resolve<IEmbeddedResourcesService>(),
+                    Resolve<ITraceLogParser>(), Resolve<ISigintureHelperService>(), Resolve<IDownloadHelper>(),
+                    Resolve<IZipHelperService>(), Resolve<ISetupRunnerService>(),
+                },
+                Assert.NotNull);
+        }
+
+        [Fact]
+        public void LoggerWritesEveryLineOfTheSessionToItsFile()
+        {
+            var logger = Resolve<ILoggerService>();
+            var marker = Guid.NewGuid().ToString("N");
+            logger.Info("first " + marker);
+            logger.Error("second " + marker);
+
+            var file = Directory.GetFiles(TestSupport.LocalAppData("Log"), "ow-troubleshooter_*.log")
+                .Single(path => ReadShared(path).Contains(marker));
+            var lines = ReadShared(file).Split('\n');
+            Assert.Contains(lines, line => line.Contains("(INFO) - ================== new session"));
+            Assert.Contains(lines, line => line.Contains("(INFO) - first " + marker));
+            Assert.Contains(lines, line => line.Contains("(ERROR) - second " + marker));
+        }
+
+        [Fact]
+        public async Task DownloadFileSavesTheServedBytesAndFailsOnNotFound()
+        {
+            var body = Enumerable.Range(0, 300000).Select(i => (byte)(i % 251)).ToArray();
+            var port = FreePort();
+            using (var listener = new HttpListener())
+            using (var folder = new WorkingFolder())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                var serving = Task.Run(async () =>
+                {
+                    for (var i = 0; i < 2; i++)
+                    {
+                        var context = await listener.GetContextAsync();
+                        if (context.Request.Url.AbsolutePath == "/file.bin")
+                        {
+                            context.Response.ContentLength64 = body.Length;
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                        }
+                        else
+                        {
+                            context.Response.StatusCode = 404;
+                        }
+
+                        context.Response.Close();
+                    }
+                });
+
+                var target = Path.Combine(folder.Path, "file.bin");
+                var downloader = Resolve<IDownloadHelper>();
+                Assert.True(await downloader.DownloadFile(new Uri($"http://127.0.0.1:{port}/file.bin"), target));
+                Assert.Equal(body, File.ReadAllBytes(target));
+                Assert.False(await downloader.DownloadFile(new Uri($"http://127.0.0.1:{port}/missing.bin"), Path.Combine(folder.Path, "missing.bin")));
+                Assert.False(File.Exists(Path.Combine(folder.Path, "missing.bin")));
+                await serving;
+            }
+        }
+
+        [Fact]
+        public async Task UnpackZipFileExtractsEveryEntry()
+        {
+            using (var folder = new WorkingFolder())
+            {
+                var zipPath = Path.Combine(folder.Path, "in.zip");
+                using (var zip = new ZipFile())
+                {
+                    zip.AddEntry("a.txt", "alpha");
+                    zip.AddEntry("sub/b.txt", "beta");
+                    zip.Save(zipPath);
+                }
+
+                var output = Path.Combine(folder.Path, "out");
+                Assert.True(await Resolve<IZipHelperService>().UnpackZipFile(zipPath, output));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(output, "a.txt")));
+                Assert.Equal("beta", File.ReadAllText(Path.Combine(output, "sub", "b.txt")));
+                Assert.False(await Resolve<IZipHelperService>().UnpackZipFile(Path.Combine(folder.Path, "none.zip"), output));
+            }
+        }
+
+        [Fact]
+        public void TraceLogParserReadsTheNewestTraceLogAndSplitsItsLines()
+        {
+            var log = TestSupport.LocalAppData("Log", "Trace_zz_test.log");
+            File.WriteAllLines(log, new[]
+            {
+                "2026-12-14 10:00:01.123 (Error) [12][Loader] AppLoader.Start - Could not load file or assembly 'Foo.Bar, Version=1.0'",
+                "a line of another form",
+            });
+            var parser = Resolve<ITraceLogParser>();
+            try
+            {
+                parser.Initialize();
+                Assert.True(parser.IsInitialized);
+                var first = parser.GetNext();
+                Assert.Equal(
+                    new[] { "2026-12-14", "10:00:01.123", "Error", "12", "Loader", "AppLoader.Start", "Could not load file or assembly 'Foo.Bar, Version=1.0'" },
+                    new[] { first.Date, first.Time, first.Level, first.Thread, first.Module, first.Source, first.Message });
+                Assert.Equal("a line of another form", parser.GetNext().Message);
+                Assert.Null(parser.GetNext());
+                Assert.True(parser.IsLast);
+            }
+            finally
+            {
+                parser.Stop();
+                File.Delete(log);
+            }
+        }
+
+        [Fact]
+        public async Task RunAsyncAndReturnExitCodeReturnsTheProgramsExitCode()
+        {
+            Assert.Equal(3, await Resolve<IProcessHelperService>().RunAsyncAndReturnExitCode("/bin/sh", "-c \"exit 3\""));
+        }
+
+        [Fact]
+        public async Task CopyToAsyncKeepsAnExistingTargetAsBak()
+        {
+            using (var folder = new WorkingFolder())
+            {
+                var source = folder.File("new.txt", "new");
+                var target = folder.File("target.txt", "old");
+                await Resolve<IFileSystemService>().CopyToAsync(new FileInfo(source), new FileInfo(target));
+                Assert.Equal("new", File.ReadAllText(target));
+                Assert.Equal("old", File.ReadAllText(target + "_bak"));
+            }
+        }
+
+        [Fact]
+        public async Task RegistryHelperOpensReadsAndDeletesKeys()
+        {
+            const string path = @"SOFTWARE\IxneviaTests\Registry";
+            using (var keys = new RegistryKeys())
+            {
+                keys.Create(Registry.LocalMachine, @"SOFTWARE\IxneviaTests");
+                keys.Create(Registry.CurrentUser, @"SOFTWARE\IxneviaTests");
+                keys.Create(Registry.LocalMachine, path).SetValue("Name", "value");
+                keys.Create(Registry.CurrentUser, path + @"\Child").SetValue("Name", "value");
+                var registry = Resolve<IRegistryService>();
+
+                Assert.Equal("value", (await registry.LocalMachineOpenKey(path)).GetValue("Name"));
+                Assert.True(await registry.LocalMachineDeleteValue(path, "Name"));
+                Assert.Null((await registry.LocalMachineOpenKey(path)).GetValue("Name"));
+                Assert.True(await registry.LocalMachineDeleteKey(path));
+                Assert.Null(await registry.LocalMachineOpenKey(path));
+
+                Assert.False(await registry.CurrentUserDeleteKey(path));
+                Assert.True(await registry.CurrentUserDeleteSubTree(path));
+                Assert.Null(await registry.CurrentUserOpenKey(path));
+            }
+        }
+
+        [Fact]
+        public async Task RunSetupRunsTheSetupOfTheRegisteredVersion()
+        {
+            var setupFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ixnevia", "Setup");
+            var record = Path.GetTempFileName();
+            using (var keys = new RegistryKeys())
+            {
+                try
+                {
+                    var runner = Resolve<ISetupRunnerService>();
+                    Assert.Equal(-1, await runner.RunSetup(""));
+
+                    keys.Create(Registry.LocalMachine, @"SOFTWARE\Ixnevia").SetValue("CurrentVersion", "9.8.7");
+                    Assert.Equal(-1, await runner.RunSetup(""));
+
+                    TestSupport.WriteScript(Path.Combine(setupFolder, "9.8.7", "IxneviaSetup.exe"), record, 7);
+                    Assert.Equal(7, await runner.RunSetup(""));
+                    Assert.Equal("/S /Update", File.ReadAllText(record).Trim());
+                }
+                finally
+                {
+                    if (Directory.Exists(setupFolder))
+                    {
+                        Directory.Delete(Path.GetDirectoryName(setupFolder), true);
+                    }
+
+                    File.Delete(record);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task IsCertInstlledFindsAStoreRootAndNotAMadeUpThumbprint()
+        {
+            var signatures = Resolve<ISigintureHelperService>();
+            Assert.True(await signatures.IsCertInstlled("CABD2A79A1076A31F21D253635CB039D4329A5E8", StoreName.Root));
+            Assert.False(await signatures.IsCertInstlled("0123456789ABCDEF0123456789ABCDEF01234567", StoreName.Root));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

@@ -136,7 +136,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
         private string GetSetupArgs(string path)
         {
             return "/S "
-                   + "\"/Update";
+                   + "\"/Update\"";
         }
 
         private async Task<bool> VerifyAndCleanDir(string kNameOfDownloadPath) {

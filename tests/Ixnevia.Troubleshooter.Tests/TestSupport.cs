@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Ixnevia.Troubleshooter.App.Plugins;
+using Ixnevia.Troubleshooter.Plugin;
+using Ixnevia.Troubleshooter.Services;
+using Microsoft.Win32;
+
+namespace Ixnevia.Troubleshooter.Tests
+{
+    /// <summary>
+    /// The built app folder, the plug-ins as the app loads them, and clean-up of what a test makes.
+    /// </summary>
+    internal static class TestSupport
+    {
+        public static readonly string OutFolder = FindOutFolder();
+
+        private static readonly Lazy<List<ITroubleshooterPlugin>> LoadedPlugins = new Lazy<List<ITroubleshooterPlugin>>(
+            () => new PluginsLoader(ServiceProviderBootstrap.ServiceProvider)
+                .LoadPlugins(Path.Combine(OutFolder, "plugins"), ServiceProviderBootstrap.ServiceProvider)
+                .ToList());
+
+        public static List<ITroubleshooterPlugin> Plugins => LoadedPlugins.Value;
+
+        public static T Plugin<T>(string name) => (T)Plugins.Single(plugin => plugin.Name == name);
+
+        public static string LocalAppData(params string[] parts) =>
+            Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixnevia" }.Concat(parts).ToArray());
+
+        /// <summary>
+        /// Waits for the condition, handling the window messages of this thread meanwhile.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition, int seconds = 30)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    throw new TimeoutException("condition not met in " + seconds + " s");
+                }
+
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// A program for Process.Start: a shell script that appends its arguments to a file.
+        /// </summary>
+        public static void WriteScript(string path, string recordFile, int exitCode = 0)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, $"#!/bin/sh\necho \"$@\" >> '{recordFile}'\nexit {exitCode}\n");
+            Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
+        }
+
+        private static string FindOutFolder()
+        {
+            var folder = new DirectoryInfo(Path.GetDirectoryName(typeof(TestSupport).Assembly.Location));
+            while (!File.Exists(Path.Combine(folder.FullName, "Ixnevia.Troubleshooter.slnx")))
+            {
+                folder = folder.Parent;
+            }
+
+            return Path.Combine(folder.FullName, "out");
+        }
+    }
+
+    /// <summary>
+    /// A new working folder for one test; the old one comes back and the new one goes on Dispose.
+    /// </summary>
+    internal sealed class WorkingFolder : IDisposable
+    {
+        private readonly string _previous = Directory.GetCurrentDirectory();
+
+        public WorkingFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixnevia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+            Directory.SetCurrentDirectory(Path);
+        }
+
+        public string Path { get; }
+
+        public string File(string relativePath, string content)
+        {
+            var full = System.IO.Path.Combine(Path, relativePath);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full));
+            System.IO.File.WriteAllText(full, content);
+            return full;
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(_previous);
+            Directory.Delete(Path, true);
+        }
+    }
+
+    /// <summary>
+    /// Registry keys that a test makes, deleted with everything below them on Dispose.
+    /// </summary>
+    internal sealed class RegistryKeys : IDisposable
+    {
+        private readonly List<Tuple<RegistryKey, string>> _made = new List<Tuple<RegistryKey, string>>();
+
+        public RegistryKey Create(RegistryKey hive, string path)
+        {
+            _made.Add(Tuple.Create(hive, path));
+            return hive.CreateSubKey(path);
+        }
+
+        public void Dispose()
+        {
+            foreach (var key in _made)
+            {
+                key.Item1.DeleteSubKeyTree(key.Item2, false);
+            }
+        }
+    }
+}
