@@ -111,7 +111,12 @@ namespace Ixnevia.Troubleshooter.Tests
 
         public RegistryKey Create(RegistryKey hive, string path)
         {
-            _made.Add(Tuple.Create(hive, path));
+            // The first key of the path that is not there yet goes, with all below it.
+            var parts = path.Split('\\');
+            var made = Enumerable.Range(1, parts.Length)
+                .Select(count => string.Join("\\", parts.Take(count)))
+                .FirstOrDefault(key => hive.OpenSubKey(key) == null);
+            _made.Add(Tuple.Create(hive, made ?? path));
             return hive.CreateSubKey(path);
         }
 
