@@ -43,47 +43,46 @@ namespace Ixnevia.Troubleshooter.Tests
         [Fact]
         public void TheTesterWindowTestsAndFixesThePlugIns()
         {
-            var previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(TestSupport.OutFolder);
-            var hosts = Path.Combine(TestSupport.OutFolder, "drivers", "etc", "hosts");
-            Directory.CreateDirectory(Path.GetDirectoryName(hosts));
-            File.WriteAllText(hosts, "127.0.0.1 content.example\n");
+            var folder = new WorkingFolder(TestSupport.OutFolder);
+            var hosts = folder.File(Path.Combine("drivers", "etc", "hosts"), "127.0.0.1 content.example\n");
+            var form = Ui.Run(() => new MainForm());
             try
             {
-                using (var form = new MainForm())
+                Ui.Run(form.Show);
+                Control Find(string name) => form.Controls.Find(name, true).Single();
+                string Text(string name) => Ui.Run(() => Find(name).Text);
+                List<string> Log() => Ui.Run(() => ((ListBox)Find("log")).Items.Cast<string>().ToList());
+                void Click(string name) => Ui.Run(() => ((Button)Find(name)).PerformClick());
+                Assert.Equal(12, Ui.Run(() => Find("plugins").Controls.OfType<CheckBox>().Count()));
+                Assert.False(Ui.Run(() => Find("fix_Disk Space").Visible));
+
+                Click("test_Hosts File");
+                TestSupport.WaitUntil(() => Text("result_Hosts File").StartsWith("Issue:"));
+                Assert.Equal(100, Ui.Run(() => ((ProgressBar)Find("progress_Hosts File")).Value));
+                Assert.Contains("[Error] EVENT_JOB_FINISHED: Hosts File Test failed", Log().Last());
+
+                Ui.Run(() =>
                 {
-                    form.Show();
-                    Control Find(string name) => form.Controls.Find(name, true).Single();
-                    var log = (ListBox)Find("log");
-                    var result = Find("result_Hosts File");
-                    Assert.Equal(12, form.Controls.Find("plugins", true).Single().Controls.OfType<CheckBox>().Count());
-                    Assert.False(Find("fix_Disk Space").Visible);
-
-                    ((Button)Find("test_Hosts File")).PerformClick();
-                    TestSupport.WaitUntil(() => result.Text.StartsWith("Issue:"));
-                    Assert.Equal(100, ((ProgressBar)Find("progress_Hosts File")).Value);
-                    Assert.Contains("[Error] EVENT_JOB_FINISHED: Hosts File Test failed", log.Items.Cast<string>().Last());
-
                     foreach (var checkBox in Find("plugins").Controls.OfType<CheckBox>().Where(box => box.Text != "Hosts File"))
                     {
                         checkBox.Checked = false;
                     }
+                });
+                Click("fixSelected");
+                TestSupport.WaitUntil(() => Log().Contains("[Info] EVENT_JOB_FINISHED: Fix job finished"));
+                Assert.Equal("OK: Issue has been resolved", Text("result_Hosts File"));
+                Assert.Equal(new[] { "127.0.0.1 content.example" }, File.ReadAllLines(hosts + ".bak"));
 
-                    ((Button)Find("fixSelected")).PerformClick();
-                    TestSupport.WaitUntil(() => log.Items.Contains("[Info] EVENT_JOB_FINISHED: Fix job finished"));
-                    Assert.Equal("OK: Issue has been resolved", result.Text);
-                    Assert.Equal(new[] { "127.0.0.1 content.example" }, File.ReadAllLines(hosts + ".bak"));
-
-                    ((Button)Find("testSelected")).PerformClick();
-                    TestSupport.WaitUntil(() => log.Items.Contains("[Info] EVENT_JOB_FINISHED: Test job finished"));
-                    Assert.Equal("OK: No Issues Detected", result.Text);
-                    Assert.False(((CheckBox)Find("select_Hosts File")).Checked);
-                    Assert.Contains("[Info] EVENT_PROGRESS_CHANGED: Hosts File Test 100%: Test complete", log.Items.Cast<string>());
-                }
+                Click("testSelected");
+                TestSupport.WaitUntil(() => Log().Contains("[Info] EVENT_JOB_FINISHED: Test job finished"));
+                Assert.Equal("OK: No Issues Detected", Text("result_Hosts File"));
+                Assert.False(Ui.Run(() => ((CheckBox)Find("select_Hosts File")).Checked));
+                Assert.Contains("[Info] EVENT_PROGRESS_CHANGED: Hosts File Test 100%: Test complete", Log());
             }
             finally
             {
-                Directory.SetCurrentDirectory(previous);
+                Ui.Run(form.Dispose);
+                folder.Dispose();
                 Directory.Delete(Path.Combine(TestSupport.OutFolder, "drivers"), true);
             }
         }

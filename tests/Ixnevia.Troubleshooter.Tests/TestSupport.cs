@@ -31,9 +31,6 @@ namespace Ixnevia.Troubleshooter.Tests
         public static string LocalAppData(params string[] parts) =>
             Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixnevia" }.Concat(parts).ToArray());
 
-        /// <summary>
-        /// Waits for the condition, handling the window messages of this thread meanwhile.
-        /// </summary>
         public static void WaitUntil(Func<bool> condition, int seconds = 30)
         {
             var watch = Stopwatch.StartNew();
@@ -44,8 +41,18 @@ namespace Ixnevia.Troubleshooter.Tests
                     throw new TimeoutException("condition not met in " + seconds + " s");
                 }
 
-                Application.DoEvents();
                 Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Deletes a folder that a test made, if it is there.
+        /// </summary>
+        public static void DeleteFolder(string path)
+        {
+            if (Directory.Exists(path))
+            {
+                Directory.Delete(path, true);
             }
         }
 
@@ -72,15 +79,47 @@ namespace Ixnevia.Troubleshooter.Tests
     }
 
     /// <summary>
-    /// A new working folder for one test; the old one comes back and the new one goes on Dispose.
+    /// The one UI thread of the tests, with its message loop running as the app's does; windows
+    /// are made and used on it.
+    /// </summary>
+    internal static class Ui
+    {
+        private static readonly Lazy<Control> Loop = new Lazy<Control>(() =>
+        {
+            Control control = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return control;
+        });
+
+        public static T Run<T>(Func<T> function) => (T)Loop.Value.Invoke(function);
+
+        public static void Run(Action action) => Loop.Value.Invoke(action);
+    }
+
+    /// <summary>
+    /// The working folder of one test, a new one unless named; on Dispose the old one comes back
+    /// and a new one goes.
     /// </summary>
     internal sealed class WorkingFolder : IDisposable
     {
         private readonly string _previous = Directory.GetCurrentDirectory();
+        private readonly bool _isNew;
 
-        public WorkingFolder()
+        public WorkingFolder(string path = null)
         {
-            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixnevia-test-" + Guid.NewGuid().ToString("N"));
+            _isNew = path == null;
+            Path = path ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixnevia-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path);
             Directory.SetCurrentDirectory(Path);
         }
@@ -98,7 +137,10 @@ namespace Ixnevia.Troubleshooter.Tests
         public void Dispose()
         {
             Directory.SetCurrentDirectory(_previous);
-            Directory.Delete(Path, true);
+            if (_isNew)
+            {
+                Directory.Delete(Path, true);
+            }
         }
     }
 

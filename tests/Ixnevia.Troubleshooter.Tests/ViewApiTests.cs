@@ -36,7 +36,7 @@ namespace Ixnevia.Troubleshooter.Tests
                     page.Main.Control.RemoveFromSelection((string)plugin["name"]);
                 }
 
-                page.Main.Control.TestForIssues();
+                Ui.Run(page.Main.Control.TestForIssues);
                 TestSupport.WaitUntil(() => page.Hosts()["result"].HasValues);
                 var tested = page.Hosts();
                 Assert.True((bool)tested["tested"] && (bool)tested["requiresFix"] && (bool)tested["fixable"]);
@@ -45,7 +45,7 @@ namespace Ixnevia.Troubleshooter.Tests
 
                 // A failed First plug-in ends the job before the selection is cleared.
                 Assert.True((bool)tested["selected"]);
-                page.Main.Control.FixIssues();
+                Ui.Run(page.Main.Control.FixIssues);
                 TestSupport.WaitUntil(() => (bool)page.Hosts()["fixPerformed"]);
                 Assert.True((bool)page.Hosts()["fixSuccess"]);
                 Assert.False((bool)page.Hosts()["requiresFix"]);
@@ -57,7 +57,7 @@ namespace Ixnevia.Troubleshooter.Tests
         public void RetestFromTheSummaryClearsTheFirstTimeTestOnBothWindows()
         {
             var page = new Page();
-            var summaryWindow = new WindowWebView(null) { Text = "summary" };
+            var summaryWindow = Ui.Run(() => new WindowWebView(null) { Text = "summary" });
             var summary = new ScriptingObjectControlDelegateHandler(summaryWindow, summaryWindow.WebBrowser, page.Plugins, page.Control);
             var summaryApi = new ScriptingObjectControl(summary);
             Assert.True(summaryApi.IsFirstTimeTest());
@@ -84,26 +84,18 @@ namespace Ixnevia.Troubleshooter.Tests
         [Fact]
         public void GetFileContentReadsFilesOfTheAppFolder()
         {
-            var previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(TestSupport.OutFolder);
-            try
+            using (new WorkingFolder(TestSupport.OutFolder))
             {
                 var page = new Page();
                 Assert.Contains("\"summary\"", page.Main.Utils.GetFileContent("manifest.json"));
                 Assert.Equal("", page.Main.Utils.GetFileContent("missing.html"));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
             }
         }
 
         [Fact]
         public void TheShippedManifestNamesBothWindows()
         {
-            var previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(TestSupport.OutFolder);
-            try
+            using (new WorkingFolder(TestSupport.OutFolder))
             {
                 var windows = new AppManifest().RetreiveWindows();
                 Assert.Equal(new[] { "index", "summary" }, windows.Keys.OrderBy(name => name));
@@ -111,10 +103,6 @@ namespace Ixnevia.Troubleshooter.Tests
                 Assert.True(windows["summary"].IsModal);
                 Assert.True(windows["index"].Size.Width > 0 && windows["summary"].Size.Height > 0);
                 Assert.All(windows.Values, window => Assert.True(File.Exists(window.IndexFile)));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
             }
         }
 
@@ -172,9 +160,9 @@ namespace Ixnevia.Troubleshooter.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("SystemRoot", null);
                 made.ForEach(File.Delete);
-                Directory.Delete(TestSupport.LocalAppData("Crashes"), true);
-                Directory.Delete(TestSupport.LocalAppData("temp"), true);
-                Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(installerLog)), true);
+                TestSupport.DeleteFolder(TestSupport.LocalAppData("Crashes"));
+                TestSupport.DeleteFolder(TestSupport.LocalAppData("temp"));
+                TestSupport.DeleteFolder(Path.GetDirectoryName(Path.GetDirectoryName(installerLog)));
                 if (madeDesktop)
                 {
                     Directory.Delete(desktop, true);
@@ -205,6 +193,11 @@ namespace Ixnevia.Troubleshooter.Tests
         {
             public Page()
             {
+                Ui.Run(Wire);
+            }
+
+            private void Wire()
+            {
                 var serviceProvider = ServiceProviderBootstrap.ServiceProvider;
                 var plugins = new PluginsLoader(serviceProvider).LoadPlugins(Path.Combine(TestSupport.OutFolder, "plugins"), serviceProvider);
                 Plugins = new MainPluginsController(plugins);
@@ -218,11 +211,11 @@ namespace Ixnevia.Troubleshooter.Tests
                 });
             }
 
-            public MainPluginsController Plugins { get; }
+            public MainPluginsController Plugins { get; private set; }
 
-            public ScriptingObjectControlDelegateHandler Control { get; }
+            public ScriptingObjectControlDelegateHandler Control { get; private set; }
 
-            public ScriptingObjectMain Main { get; }
+            public ScriptingObjectMain Main { get; private set; }
 
             public List<JToken> GetPlugins() => JArray.Parse(Main.Control.GetPlugins()).ToList();
 
