@@ -36,28 +36,27 @@ namespace CronetSharp.Cronet
 
     public class CronetEngine
     {
+        private readonly CronetEngineParams _params;
+        private bool _started;
+
         public CronetEngine(CronetEngineParams engineParams)
         {
-            Params = engineParams;
+            _params = engineParams;
         }
-
-        public CronetEngineParams Params { get; }
-
-        public bool Started { get; private set; }
 
         public void Start()
         {
-            Started = true;
+            _started = true;
         }
 
         public UrlRequest NewUrlRequest(string url, UrlRequestCallback callback, Executor executor, UrlRequestParams requestParams)
         {
-            if (!Started)
+            if (!_started)
             {
                 throw new InvalidOperationException("Engine is not started");
             }
 
-            return new UrlRequest(url, callback, executor, requestParams, Params.UserAgent);
+            return new UrlRequest(url, callback, executor, requestParams, _params.UserAgent);
         }
     }
 }
@@ -97,14 +96,11 @@ namespace CronetSharp
 
     public class UrlResponseInfo
     {
-        public UrlResponseInfo(string url, int httpStatusCode, HttpHeader[] headers)
+        public UrlResponseInfo(int httpStatusCode, HttpHeader[] headers)
         {
-            Url = url;
             HttpStatusCode = httpStatusCode;
             Headers = headers;
         }
-
-        public string Url { get; }
 
         public int HttpStatusCode { get; }
 
@@ -125,7 +121,7 @@ namespace CronetSharp
             return new ByteBuffer(capacity);
         }
 
-        public int Capacity => _data.Length;
+        internal int Capacity => _data.Length;
 
         public byte[] GetData()
         {
@@ -139,7 +135,7 @@ namespace CronetSharp
 
         public RequestPriority Priority { get; set; }
 
-        public List<HttpHeader> Headers { get; } = new List<HttpHeader>();
+        internal List<HttpHeader> Headers { get; } = new List<HttpHeader>();
 
         public void AddHeader(string name, string value)
         {
@@ -273,7 +269,7 @@ namespace CronetSharp
                 var headers = _response.Headers.AllKeys
                     .Select(name => new HttpHeader(name, _response.Headers[name]))
                     .ToArray();
-                _info = new UrlResponseInfo(_url, (int)_response.StatusCode, headers);
+                _info = new UrlResponseInfo((int)_response.StatusCode, headers);
                 var location = _response.Headers[HttpResponseHeader.Location];
                 if (_info.HttpStatusCode >= 300 && _info.HttpStatusCode < 400 && location != null)
                 {
