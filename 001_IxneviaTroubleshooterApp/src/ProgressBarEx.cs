@@ -17,6 +17,7 @@ namespace Ixnevia.Troubleshooter.App
 			// A new brush is made only when ForeColor changes.
 			if (brush == null || brush.Color != ForeColor)
 			{
+				brush?.Dispose();
 				brush = new SolidBrush(ForeColor);
 			}
 
@@ -31,6 +32,16 @@ namespace Ixnevia.Troubleshooter.App
 			r.Width = (int)(r.Width * ((double)Value / (double)Maximum)) - 4;
 			r.Height = r.Height - 4;
 			e.Graphics.FillRectangle(brush, 2, 2, r.Width, r.Height);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				brush?.Dispose();
+			}
+
+			base.Dispose(disposing);
 		}
 	}
 }

@@ -110,15 +110,14 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
             {
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(10, "Starting Fix", "Fix"));
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(0, message, "Fix"));
-                // DeleteOwFlag catches its own exceptions and its result is ignored, so a failed
-                // deletion still ends as "resolved".
+                // DeleteOwFlag catches its own exceptions; a failed deletion fails the fix.
+                var sucess = true;
                 foreach (var ixneviaFlag in _flagsFound)
                 {
-                    await DeleteOwFlag(ixneviaFlag);
+                    sucess &= await DeleteOwFlag(ixneviaFlag);
                 }
 
-                var sucess = true;
-                message = "Issue has been resolved";
+                message = sucess ? "Issue has been resolved" : "Unable to resolve issue";
                 fixResult = new TestResult(sucess, message);
             }
             catch (Exception e)
@@ -140,7 +139,7 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
         {
             string keyPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\AppCompatFlags\\Layers";
 
-            var result = await _registryService.CurrentUserOpenKey(keyPath);
+            using var result = await _registryService.CurrentUserOpenKey(keyPath);
             // A missing Layers key means no flags exist.
             if (result == null)
             {
@@ -157,7 +156,7 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
             {
                 string keyPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\AppCompatFlags\\Layers";
 
-                var result = await _registryService.CurrentUserOpenKeyWritable(keyPath);
+                using var result = await _registryService.CurrentUserOpenKeyWritable(keyPath);
                 result.DeleteValue(launcherPath);
 
                 return true;
@@ -173,7 +172,7 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
         {
             // The Wow6432Node key is tried first and the native key is the fallback, since a
             // 32-bit install on 64-bit Windows writes there.
-            var localMachineKey = await _registryService.LocalMachineOpenKey("SOFTWARE\\Wow6432Node\\Ixnevia", false) ??
+            using var localMachineKey = await _registryService.LocalMachineOpenKey("SOFTWARE\\Wow6432Node\\Ixnevia", false) ??
                                          await _registryService.LocalMachineOpenKey("SOFTWARE\\Ixnevia", false);
             // A missing InstallFolder value makes ToString throw, which the caller's catch turns
             // into an error result.

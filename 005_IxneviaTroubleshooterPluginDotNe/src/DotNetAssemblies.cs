@@ -101,6 +101,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                     throw new Exception("Unable To perform Fix, Missing assemebelies count = 0");
                 }
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(1, "Starting Fix", "Fix"));
+                var allRestored = true;
                 foreach (string assembely in missingAssembelies)
                 {
                     // Bundled copies are looked up relative to the current working directory, in
@@ -111,7 +112,8 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                     {
                         _logger.Error($"Unable To perform Fix, file: {backupFile.Name} not found");
                         // A missing bundled copy skips only that file; the remaining files are
-                        // still restored.
+                        // still restored, and the fix fails.
+                        allRestored = false;
                         continue;
                     }
                     // The name stored in missingAssembelies is used as a key into
@@ -124,7 +126,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                     TrackPatchedAssembely(backupFile.Name);
                 }
 
-                result = new TestResult(true, "Issue has been resolved");
+                result = allRestored ? new TestResult(true, "Issue has been resolved") : new TestResult(false, "Unable to resolve issue");
             }
             catch (Exception e)
             {
@@ -160,7 +162,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             // An analytics failure is swallowed so one failed send does not end the test loop.
             try
             { 
-                string eventType = string.Empty;
+                string eventType = brokenAssemblyName.Replace('.', '_');
                 _analyticsService.SendAnalytics((int)TrackingKinds.BrokenAssembly, eventType, true);
                 return true;
             }
@@ -174,7 +176,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
         {
             try
             { 
-                string eventType = string.Empty;
+                string eventType = brokenAssemblyName.Replace('.', '_');
                 _analyticsService.SendAnalytics((int)TrackingKinds.MissingAssembly, eventType, true);
             
                 return true;
@@ -274,9 +276,12 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                 }
                 return false;
             }
-            catch
+            catch (Exception e)
             {
-                return false;
+                // A file whose signature cannot be checked counts as unsigned.
+                _logger.Warn($"Unable to check the signature of {filePair.Value}: {e.Message}");
+                missingAssembelies.Add(Path.GetFileName(filePair.Value));
+                return true;
             }
             
         }

@@ -174,7 +174,7 @@ namespace Ixnevia.Troubleshooter.Plugin.ElectronApps
             if (!string.IsNullOrEmpty(app.ExePath))
             {
                 _logger.Info($"Launching {app.ShortcutName} from {app.ExePath}");
-                Process.Start(app.ExePath);
+                Process.Start(app.ExePath)?.Dispose();
             }
             else
             {

@@ -81,6 +81,9 @@ namespace Ixnevia.Troubleshooter.Plugin.HostsFileChecker
 
                     for (int i = 1; i < parts.Length; i++)
                     {
+                        // The rest of the line after '#' is a comment.
+                        if (parts[i].StartsWith("#")) break;
+
                         // A trailing dot marks a fully qualified name, so "example.com." counts
                         // the same as "example.com".
                         var host = parts[i].TrimEnd('.');

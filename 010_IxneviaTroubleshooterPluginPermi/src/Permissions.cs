@@ -61,8 +61,9 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                 }
                 else
                 {
-                    // Each recorded rule is fixed in turn, and the returned result and status
-                    // reflect only the last one.
+                    // Each recorded rule is fixed in turn. The fix succeeds only when every folder
+                    // that failed the test has a deny rule recorded and every rule is fixed.
+                    var allSuccessfull = MissingPermissionsRules.Count == MissingPermissions.Count;
                     foreach (PathRules rulesPath in MissingPermissionsRules)
                     {
                         var isSuccessfull = SetFolderPermissions(rulesPath);
@@ -75,8 +76,11 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                             statusMessage = "Unable to resolve issue";
                         }
                         _logger.Info("Directory Permissions Fix result, " + statusMessage);
-                        returnMessage = new TestResult(isSuccessfull, statusMessage);
+                        allSuccessfull &= isSuccessfull;
                     }
+
+                    statusMessage = allSuccessfull ? "Issue has been resolved" : "Unable to resolve issue";
+                    returnMessage = new TestResult(allSuccessfull, statusMessage);
                 }
             }
             catch (Exception ex)
@@ -99,12 +103,13 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
             try
             {
                 MissingPermissions.Clear();
+                MissingPermissionsRules.Clear();
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(0, "", "Test"));
                 // The directory list is built once per instance, so a later change to the registry
                 // install folder is not picked up.
-                if (OwDirectories.Count == 0)
+                if (OwDirectories.Count == 0 && !await SetIxneviaDirectories())
                 {
-                    await SetIxneviaDirectories();
+                    throw new Exception("Unable to list the Ixnevia folders");
                 }
 
                 foreach (string path in OwDirectories)
@@ -259,24 +264,25 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
             {
                 DirectoryInfo directoryInfo = new DirectoryInfo(pathRule.path);
                 DirectorySecurity aclSettings = directoryInfo.GetAccessControl();
-                // Protecting the ACL turns off inheritance, and false drops the inherited rules
-                // rather than copying them in. An inherited deny cannot be removed from the
-                // explicit rules, so without this it would still apply. Only the explicit rules
-                // and the three below remain.
-                aclSettings.SetAccessRuleProtection(true, false);
+                // Protecting the ACL turns off inheritance, and true copies the inherited rules
+                // in as explicit ones. An inherited deny cannot be removed from the explicit
+                // rules, so without this it would still apply; once copied, it is removed below
+                // and every other rule stays.
+                aclSettings.SetAccessRuleProtection(true, true);
                 aclSettings.RemoveAccessRule(pathRule.fsar);
 
-                // The account names are resolved at construction. ContainerInherit and
-                // ObjectInherit make subfolders and files inherit the rule.
-                var usersAccessRule = new FileSystemAccessRule("Users",
+                // Well-known SIDs, since the group names are translated on other Windows
+                // languages. ContainerInherit and ObjectInherit make subfolders and files inherit
+                // the rule.
+                var usersAccessRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                      FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                      PropagationFlags.None, AccessControlType.Allow);
 
-                var administratorsAccesRule = new FileSystemAccessRule("Administrators",
+                var administratorsAccesRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                      FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                      PropagationFlags.None, AccessControlType.Allow);
 
-                var systemAccessRule = new FileSystemAccessRule("SYSTEM",
+                var systemAccessRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                      FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                      PropagationFlags.None, AccessControlType.Allow);
 

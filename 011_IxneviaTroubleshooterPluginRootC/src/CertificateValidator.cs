@@ -126,9 +126,9 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
             // Wrap all certificate store operations in a background thread with a timeout.
             _ = Task.Run(() =>
             {
-                // Cleared at the start of each run so thumbprints missing in an earlier run are
-                // not counted again.
-                missingThumbprints.Clear();
+                // Each run counts into its own list, so a run still going after a timeout cannot
+                // change the count of the next one.
+                var missingThumbprints = new List<string>();
                 TestResult result1;
                 string issueDescription = "";
                 try

@@ -21,6 +21,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
         private readonly IDownloadHelper _downloadHelper;
         private readonly IFileSystemService _fileSystemService;
         private readonly IProcessHelperService _ProcessHelperService;
+        private readonly ISigintureHelperService _signitureHelper;
 
         public string Name => "C++ Redistributable Tester";
         public string Description => "Verifies that C++ Redistributable is installed";
@@ -41,6 +42,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             _downloadHelper=serviceResovler?.Resolve<IDownloadHelper>();
             _fileSystemService=serviceResovler?.Resolve<IFileSystemService>();
             _ProcessHelperService= serviceResovler?.Resolve<IProcessHelperService>();
+            _signitureHelper = serviceResovler?.Resolve<ISigintureHelperService>();
         }
 
         public async Task<TestResult> RunFixAsync()
@@ -51,7 +53,8 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
 
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(10, "Starting Fix", "Fix"));
 
-                result = new TestResult(true, "Download VC redist installer manually");
+                // Kept when the download fails; a run of the installer returns its own result.
+                result = new TestResult(false, "Download VC redist installer manually");
                 //Dowload VCRedist
                 _logger.Info("Downloading https://aka.ms/vs/17/release/vc_redist.x64.exe");
                 if (await _fileSystemService.ExistsAsync(new FileInfo(kNameOfDownloadPath)) == false)
@@ -64,7 +67,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
 
                     if (downloadSuccessful)
                     {
-                        await RunExecutableAndHandleExitCode();
+                        return await RunExecutableAndHandleExitCode();
                     }
                    
 
@@ -72,7 +75,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
                 else
                 {
                     _logger.Info($"File Found, https://aka.ms/vs/17/release/vc_redist.x64.exe");
-                    await RunExecutableAndHandleExitCode();
+                    return await RunExecutableAndHandleExitCode();
                 }          
 
             }
@@ -81,11 +84,11 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
                 SentryReporter.Instance.Capture(e);
                 _logger.Error($"Error while fixing vcredist, error details: {e}");
                 result = new TestResult(false, "Unable to resolve issue");
-                TrackException("RunTestAsync", this);
+                TrackException("RunFixAsync", this);
             }
             
             TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, "Fix complete", "Fix"));
-            TestCompleted?.Invoke(this, new TestCompletedEventArgs(result));
+            FixCompleted?.Invoke(this, new TestCompletedEventArgs(result));
             return result;
         }
 
@@ -128,7 +131,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
 
                 }
 
-                TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, message, "Test"));
+                TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, testResult.Details, "Test"));
                 TestCompleted?.Invoke(this, new TestCompletedEventArgs(testResult));
                 return testResult;
 
@@ -160,7 +163,10 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
 
             // start process and wait for it to exit
             TestResult testResult;
-            int exitCode = await _ProcessHelperService.RunAsyncAndReturnExitCode(kNameOfDownloadPath, "/q /norestart /repair");
+            // An installer whose signature does not verify is never run, and the fix fails.
+            int exitCode = await _signitureHelper.IsSigned(kNameOfDownloadPath)
+                ? await _ProcessHelperService.RunAsyncAndReturnExitCode(kNameOfDownloadPath, "/q /norestart /repair")
+                : -1;
             _logger.Info($"Process Exited, ExitCode: {exitCode}");
             if (exitCode == 3010)
             {

@@ -21,6 +21,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
         private readonly IAnalyticsService _analyticsService;
         private readonly IFileSystemService _fileSystemService;
         private readonly IProcessHelperService _processHelperService;
+        private readonly ISigintureHelperService _signitureHelper;
 
         public string Name => "WebView2 Runtime";
         public string Description => "Verifies that Microsoft WebView2 Runtime is installed";
@@ -44,6 +45,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
             _analyticsService = serviceProvider?.Resolve<IAnalyticsService>();
             _fileSystemService = serviceProvider?.Resolve<IFileSystemService>();
             _processHelperService = serviceProvider?.Resolve<IProcessHelperService>();
+            _signitureHelper = serviceProvider?.Resolve<ISigintureHelperService>();
         }
 
         public async Task<TestResult> RunTestAsync()
@@ -112,7 +114,10 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
                     new TestProgressEventArgs(50, "Installing WebView2 Runtime", "Fix"));
 
                 _logger.Info($"Running WebView2 bootstrapper: {kDownloadPath}");
-                var exitCode = await _processHelperService.RunAsyncAndReturnExitCode(kDownloadPath, "/silent /install");
+                // A bootstrapper whose signature does not verify is never run, and the fix fails.
+                var exitCode = await _signitureHelper.IsSigned(kDownloadPath)
+                    ? await _processHelperService.RunAsyncAndReturnExitCode(kDownloadPath, "/silent /install")
+                    : -1;
                 _logger.Info($"WebView2 bootstrapper exited with code: {exitCode}");
 
                 result = exitCode == 0

@@ -1,5 +1,5 @@
 // Stand-in for Windows' DxDiag.exe (the DirectX diagnostic tool), which this machine lacks.
-// "DxDiag /t<path>" writes a short text report of this machine (OS, processor, memory) to <path>.
+// "DxDiag /t <path>" writes a short text report of this machine (OS, processor, memory) to <path>.
 using System;
 using System.IO;
 using System.Linq;
@@ -8,10 +8,10 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
-        var target = args.FirstOrDefault(arg => arg.StartsWith("/t", StringComparison.OrdinalIgnoreCase));
-        if (target == null || target.Length == 2)
+        var switchIndex = Array.FindIndex(args, arg => string.Equals(arg, "/t", StringComparison.OrdinalIgnoreCase));
+        if (switchIndex < 0 || switchIndex + 1 >= args.Length)
         {
-            Console.Error.WriteLine("usage: DxDiag /t<path>");
+            Console.Error.WriteLine("usage: DxDiag /t <path>");
             return 1;
         }
 
@@ -26,7 +26,20 @@ internal static class Program
             "Memory: " + ReadMemInfo("MemTotal"),
             "Available OS Memory: " + ReadMemInfo("MemAvailable"),
         };
-        File.WriteAllLines(target.Substring(2).Trim('"'), report);
+        // The report is moved into place whole, so that a reader polling for it never copies a
+        // half-written file.
+        var target = args[switchIndex + 1];
+        var temporary = target + "." + Guid.NewGuid().ToString("N");
+        File.WriteAllLines(temporary, report);
+        if (File.Exists(target))
+        {
+            File.Replace(temporary, target, null);
+        }
+        else
+        {
+            File.Move(temporary, target);
+        }
+
         return 0;
     }
 

@@ -108,6 +108,23 @@ namespace Ixnevia.Troubleshooter.Tests
         }
 
         [Fact]
+        public void HeadPlugInsSortFirstAndTailPlugInsLastWithEqualsComparingEqual()
+        {
+            var steps = new List<string>();
+            var head = new RecordingPlugin("head", OrderPreference.Head, true, steps);
+            var tail = new RecordingPlugin("tail", OrderPreference.Tail, true, steps);
+            var none = new RecordingPlugin("none", OrderPreference.None, true, steps);
+            var comparer = new OrderPreferenceComparer();
+            Assert.Equal(0, comparer.Compare(head, new RecordingPlugin("head 2", OrderPreference.Head, true, steps)));
+            Assert.Equal(0, comparer.Compare(tail, tail));
+            Assert.Equal(0, comparer.Compare(none, none));
+
+            var plugins = new List<ITroubleshooterPlugin> { tail, none, head, tail, head, none };
+            plugins.Sort(comparer);
+            Assert.Equal(new[] { "head", "head", "none", "none", "tail", "tail" }, plugins.Select(plugin => plugin.Name));
+        }
+
+        [Fact]
         public void AFailedFirstPlugInEndsTheJobAndAFailedOtherSkipsTheLastOnes()
         {
             var run = new JobRun();

@@ -1,15 +1,23 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using CronetSharp.Cronet;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Ionic.Zip;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Services;
+using Ixnevia.Troubleshooter.Services.DownloadHelper;
 using Ixnevia.Troubleshooter.Services.EmbeddedResources;
 using Ixnevia.Troubleshooter.Services.FileSystem;
+using Ixnevia.Troubleshooter.Services.Logger;
 using Ixnevia.Troubleshooter.Services.ProcessHelper;
 using Ixnevia.Troubleshooter.Services.RegistryHelper;
 using Microsoft.Win32;
@@ -56,6 +64,29 @@ namespace Ixnevia.Troubleshooter.Tests
         }
 
         [Fact]
+        public void LoggerFallsBackToTheWorkingFolderWhenItsLogFolderCannotBeMade()
+        {
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            using (var folder = new WorkingFolder())
+            {
+                // A file where the data folder should be, so the log folder cannot be made.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.File("data", ""));
+                try
+                {
+                    new LoggerService().Info("after the fallback");
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                }
+
+                var log = ReadShared(Directory.GetFiles(Path.Combine(folder.Path, "logs")).Single());
+                Assert.Contains("(ERROR) - Error while initializing logger", log);
+                Assert.Contains("(INFO) - after the fallback", log);
+            }
+        }
+
+        [Fact]
         public async Task DownloadFileSavesTheServedBytesAndFailsOnNotFound()
         {
             var body = Enumerable.Range(0, 300000).Select(i => (byte)(i % 251)).ToArray();
@@ -95,6 +126,43 @@ namespace Ixnevia.Troubleshooter.Tests
         }
 
         [Fact]
+        public void ADownloadOfAResponseWithoutLengthFailsOnce()
+        {
+            var port = FreePort();
+            var completions = new List<AsyncCompletedEventArgs>();
+            using (var listener = new HttpListener())
+            using (var folder = new WorkingFolder())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                var serving = Task.Run(async () =>
+                {
+                    var context = await listener.GetContextAsync();
+                    var body = Encoding.ASCII.GetBytes(new string('x', 100000));
+                    context.Response.SendChunked = true;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+
+                var engine = new CronetEngine(new CronetEngineParams { UserAgent = "test" });
+                engine.Start();
+                var client = new WebClientCronet(engine);
+                client.DownloadFileCompleted += (sender, e) =>
+                {
+                    lock (completions)
+                    {
+                        completions.Add(e);
+                    }
+                };
+                client.DownloadFileAsync(new Uri($"http://127.0.0.1:{port}/chunked"), new FileInfo(Path.Combine(folder.Path, "chunked.bin")));
+                TestSupport.WaitUntil(() => completions.Count > 0);
+                Thread.Sleep(500);
+                Assert.NotNull(completions.Single().Error);
+                Assert.True(serving.Wait(20000));
+            }
+        }
+
+        [Fact]
         public async Task UnpackZipFileExtractsEveryEntry()
         {
             using (var folder = new WorkingFolder())
@@ -111,6 +179,7 @@ namespace Ixnevia.Troubleshooter.Tests
                 Assert.True(await Resolve<IZipHelperService>().UnpackZipFile(zipPath, output));
                 Assert.Equal("alpha", File.ReadAllText(Path.Combine(output, "a.txt")));
                 Assert.Equal("beta", File.ReadAllText(Path.Combine(output, "sub", "b.txt")));
+                Assert.DoesNotContain(zipPath, new DirectoryInfo("/proc/self/fd").GetFiles().Select(link => ReadLink(link.FullName)));
                 Assert.False(await Resolve<IZipHelperService>().UnpackZipFile(Path.Combine(folder.Path, "none.zip"), output));
             }
         }
@@ -199,6 +268,10 @@ namespace Ixnevia.Troubleshooter.Tests
                     var runner = Resolve<ISetupRunnerService>();
                     Assert.Equal(-1, await runner.RunSetup(""));
 
+                    // The user's key without a last run version gives no setup either.
+                    keys.Create(Registry.CurrentUser, @"SOFTWARE\Ixnevia\Ixnevia");
+                    Assert.Equal(-1, await runner.RunSetup(""));
+
                     keys.Create(Registry.LocalMachine, @"SOFTWARE\Ixnevia").SetValue("CurrentVersion", "9.8.7");
                     Assert.Equal(-1, await runner.RunSetup(""));
 
@@ -234,6 +307,16 @@ namespace Ixnevia.Troubleshooter.Tests
             listener.Stop();
             return port;
         }
+
+        private static string ReadLink(string path)
+        {
+            var target = new byte[4096];
+            var length = readlink(path, target, target.Length);
+            return length < 0 ? "" : Encoding.UTF8.GetString(target, 0, length);
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
 
         private static string ReadShared(string path)
         {

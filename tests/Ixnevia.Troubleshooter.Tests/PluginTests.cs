@@ -35,7 +35,14 @@ namespace Ixnevia.Troubleshooter.Tests
             var flag = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\IxneviaHelper.exe";
             using (var keys = new RegistryKeys())
             {
-                keys.Create(Registry.LocalMachine, flag).SetValue("Debugger", "blocked.exe");
+                var flagKey = keys.Create(Registry.LocalMachine, flag);
+                flagKey.SetValue("Debugger", "blocked.exe");
+                // Enough below the key that deleting it takes a while.
+                for (var i = 0; i < 200; i++)
+                {
+                    flagKey.CreateSubKey("sub" + i).SetValue("Name", i);
+                }
+
                 var events = new PluginEvents(plugin);
 
                 var result = await plugin.RunTestAsync();
@@ -45,7 +52,7 @@ namespace Ixnevia.Troubleshooter.Tests
 
                 Assert.True((await plugin.RunFixAsync()).Success);
                 Assert.Single(events.Fixed);
-                TestSupport.WaitUntil(() => Registry.LocalMachine.OpenSubKey(flag) == null);
+                Assert.Null(Registry.LocalMachine.OpenSubKey(flag));
                 Assert.True((await plugin.RunTestAsync()).Success);
                 Assert.Equal(100, events.Progress.Last().Progress);
             }
@@ -98,6 +105,10 @@ namespace Ixnevia.Troubleshooter.Tests
                 }
 
                 Assert.Equal(plugin.IssueText, (await plugin.RunTestAsync()).Details);
+                var absent = Path.Combine(folder.Path, "Assembelies", Plugin.Common.Constants.AssemblyNames.Keys.First());
+                File.Move(absent, absent + ".away");
+                Assert.False((await plugin.RunFixAsync()).Success);
+                File.Move(absent + ".away", absent);
                 Assert.Equal("Issue has been resolved", (await plugin.RunFixAsync()).Details);
                 foreach (var assembly in Plugin.Common.Constants.AssemblyNames)
                 {
@@ -240,7 +251,7 @@ namespace Ixnevia.Troubleshooter.Tests
         }
 
         [Fact]
-        public async Task RedistCheckerRunsTheStandInAndTheFixRunsTheInstaller()
+        public async Task RedistCheckerRunsTheStandInAndTheFixRunsNoUnverifiedInstaller()
         {
             var plugin = TestSupport.Plugin<IFixableTroubleshooterPlugin>("C++ Redistributable Tester");
             var installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ixnevia", "Troubleshooter", "vcRedist.exe");
@@ -255,12 +266,20 @@ namespace Ixnevia.Troubleshooter.Tests
                     runtime.Flush();
                     Assert.Equal("c++ redistributable error detected", (await plugin.RunTestAsync()).Details);
 
+                    // No signature verifies here, so a file at the installer's path is never run.
                     var record = Path.Combine(folder.Path, "installer.txt");
                     TestSupport.WriteScript(installer, record);
                     var events = new PluginEvents(plugin);
-                    await plugin.RunFixAsync();
-                    Assert.Equal("Fix successfull", events.Fixed.Single().Details);
-                    Assert.Equal("/q /norestart /repair", File.ReadAllText(record).Trim());
+                    Assert.False((await plugin.RunFixAsync()).Success);
+                    Assert.False(events.Fixed.Single().Success);
+                    Assert.Empty(events.Tested);
+                    Assert.False(File.Exists(record));
+
+                    // Without the installer, a failed download fails the fix.
+                    File.Delete(installer);
+                    events = new PluginEvents(plugin);
+                    Assert.Equal("Download VC redist installer manually", (await plugin.RunFixAsync()).Details);
+                    Assert.False(events.Fixed.Single().Success);
 
                     runtime.SetValue("Installed", 1);
                     runtime.Flush();

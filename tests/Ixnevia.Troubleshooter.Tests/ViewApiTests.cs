@@ -57,6 +57,7 @@ namespace Ixnevia.Troubleshooter.Tests
         public void RetestFromTheSummaryClearsTheFirstTimeTestOnBothWindows()
         {
             var page = new Page();
+            new Page().Main.Control.RetestForIssues();
             var summaryWindow = Ui.Run(() => new WindowWebView(null) { Text = "summary" });
             var summary = new ScriptingObjectControlDelegateHandler(summaryWindow, summaryWindow.WebBrowser, page.Plugins, page.Control);
             var summaryApi = new ScriptingObjectControl(summary);

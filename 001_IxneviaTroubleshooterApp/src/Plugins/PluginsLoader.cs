@@ -9,23 +9,23 @@ using Ixnevia.Troubleshooter.Services;
 namespace Ixnevia.Troubleshooter.App.Plugins
 {
     /// <summary>
-    /// Orders Head plug-ins first and Tail plug-ins last; all others compare equal, and List.Sort
-    /// is not stable, so their relative order may change.
+    /// Orders Head plug-ins first and Tail plug-ins last; plug-ins of the same group compare equal,
+    /// and List.Sort is not stable, so their relative order may change.
     /// </summary>
     internal class OrderPreferenceComparer : IComparer<ITroubleshooterPlugin>
     {
         public int Compare(ITroubleshooterPlugin x, ITroubleshooterPlugin y)
         {
-            // x is head
+            // x is head; two heads compare equal
             if (x.OrderPreference == OrderPreference.Head)
             {
-                return -1;
+                return y.OrderPreference == OrderPreference.Head ? 0 : -1;
             }
 
-            // x is tail
+            // x is tail; two tails compare equal
             if (x.OrderPreference == OrderPreference.Tail)
             {
-                return 1;
+                return y.OrderPreference == OrderPreference.Tail ? 0 : 1;
             }
 
             // y is head

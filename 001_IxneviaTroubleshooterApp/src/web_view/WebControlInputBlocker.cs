@@ -56,9 +56,8 @@ namespace Ixnevia.Troubleshooter.App.web_view
             {
                 var key = _blockedCtrlKeys[i];
 
-                // The key is matched as a bit mask against wParam, not by equality. Any virtual
-                // key whose bits include all of the listed key's bits is also blocked.
-                if (((int)key & (int)wParam) == (int)key)
+                // wParam holds the virtual key code, so only a listed key itself is blocked.
+                if ((int)wParam == (int)key)
                 {
                     // A nonzero return stops the keystroke from reaching the window.
                     return (IntPtr)1;

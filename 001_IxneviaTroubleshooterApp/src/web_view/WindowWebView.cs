@@ -218,6 +218,12 @@ namespace Ixnevia.Troubleshooter.App.web_view
             }
             if (_properties.IsModal)
             {
+                // A later completion (frames, a new navigation) finds the dialog already shown.
+                if (Visible)
+                {
+                    return;
+                }
+
                 _webBrowser.Visible = true;
                 StartPosition = FormStartPosition.CenterParent;
                 Text = "summary";

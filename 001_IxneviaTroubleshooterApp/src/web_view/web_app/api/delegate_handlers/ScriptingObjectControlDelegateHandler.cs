@@ -169,7 +169,11 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
         {
             _analyticsService.SendAnalytics(AnalyticsEventIds.RETEST_CLICKED, "", true);
             _firstTimeTest = false;
-            _mainControl.IsFirstTimeTest = false;
+            // The main window's own handler has no main control.
+            if (_mainControl != null)
+            {
+                _mainControl.IsFirstTimeTest = false;
+            }
 
             if (_window.Text == "summary")
             {

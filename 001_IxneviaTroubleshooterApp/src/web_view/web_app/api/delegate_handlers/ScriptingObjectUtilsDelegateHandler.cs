@@ -23,7 +23,7 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
 
         public string OpenSelectFolderPicker(string description)
         {
-            var selectFolderDialog = new FolderBrowserDialog
+            using var selectFolderDialog = new FolderBrowserDialog
             {
                 ShowNewFolderButton = true
             };

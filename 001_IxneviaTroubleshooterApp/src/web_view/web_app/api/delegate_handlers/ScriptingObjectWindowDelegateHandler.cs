@@ -94,12 +94,11 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
             try
             {
                 object returnValue = _webBrowser.Document.InvokeScript(kJSCallbackQueryClose);
-                if (returnValue == null)
+                // No answer from the page lets the window close, and the controller is told below.
+                if (returnValue != null)
                 {
-                    return;
+                    e.Cancel = !(bool)returnValue;
                 }
-
-                e.Cancel = !(bool)returnValue;
             }
             catch
             {

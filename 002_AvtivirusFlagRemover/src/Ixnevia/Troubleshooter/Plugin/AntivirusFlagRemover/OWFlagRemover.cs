@@ -69,9 +69,11 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
                     // Each recorded path is checked again, so a key removed since the check is
                     // skipped.
                     var exists = await OwFlagExists(regVal);
-                    if(exists)
+                    // A key that cannot be deleted fails the fix.
+                    if(exists && !await DeleteOwFlag(regVal))
                     {
-                        DeleteOwFlag(regVal);
+                        result = false;
+                        message = "Unable to resolve issue";
                     }
                 }
 
@@ -157,15 +159,15 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
         {
             // A key that opens under the local machine hive counts as present. A null key counts
             // as absent.
-            var regKey = await _registryService.LocalMachineOpenKey(owRegKey, false);
+            using var regKey = await _registryService.LocalMachineOpenKey(owRegKey, false);
 
             return (regKey != null);
         }
 
-        private async void DeleteOwFlag(string owRegKey)
+        private async Task<bool> DeleteOwFlag(string owRegKey)
         {
             _logger.Info("Deleteing registry key " + owRegKey);
-            await _registryService.LocalMachineDeleteSubTree(owRegKey);
+            return await _registryService.LocalMachineDeleteSubTree(owRegKey);
         }
 
         private void TrackException(string component, ITroubleshooterPlugin sender)

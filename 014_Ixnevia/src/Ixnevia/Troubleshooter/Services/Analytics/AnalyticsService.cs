@@ -82,8 +82,8 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
                 // written.
                 request.ContentLength = byteArray.Length;
                 request.AllowWriteStreamBuffering = false;
-                // With isAsync the call returns before the body is sent and later errors are only
-                // logged.
+                // With isAsync the call returns before the body is sent and the response is read,
+                // and later errors are only logged.
                 if (isAsync)
                 {
                     PerformGetRequestAsync(request, byteArray);
@@ -114,6 +114,11 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
                     await dataStream.FlushAsync();
                     dataStream.Close();
                 }
+
+                // The response is read and released, so the connection goes back to the pool.
+                using (await request.GetResponseAsync())
+                {
+                }
             }
             catch (Exception ex)
             {
@@ -135,6 +140,10 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
                     dataStream.Write(byteArray, 0, byteArray.Length);
                     dataStream.Flush();
                     dataStream.Close();
+                }
+
+                using (request.GetResponse())
+                {
                 }
             }
             catch (Exception ex)

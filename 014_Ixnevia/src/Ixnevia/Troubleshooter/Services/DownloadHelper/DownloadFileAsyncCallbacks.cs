@@ -17,6 +17,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
         private BinaryWriter _binaryWritter;
         private long _contentLength;
         private long _totalBytesRead;
+        private bool _failureReported;
 
         public DownloadFileAsyncCallbacks(FileInfo fileName,
             IDownloadFileAsyncCallbacksDelegate @delegate)
@@ -28,8 +29,10 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
 
             this.OnResponseStarted = (request, info) =>
                 {
+                    // A failed status is reported here; the cancel releases the request.
                     if (this.HandleFailedStatusCode(info))
                     {
+                        request.Cancel();
                         return;
                     }
 
@@ -40,6 +43,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                     if (this._contentLength <= 0)
                     {
                         var exception = new Exception("Failed to get response content length");
+                        this._failureReported = true;
                         this._delegate.OnCompleted(new AsyncCompletedEventArgs(exception, false, null));
                         request.Cancel();
                         return;
@@ -53,6 +57,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                     }
                     catch (Exception ex)
                     {
+                        this._failureReported = true;
                         this._delegate.OnCompleted(new AsyncCompletedEventArgs(ex, false, null));
                         request.Cancel();
                         return;
@@ -103,6 +108,13 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
             this.OnCancelled = (request, info) =>
                 {
                     this.Cleanup();
+
+                    // A cancel that follows a reported failure completes nothing a second time.
+                    if (this._failureReported)
+                    {
+                        return;
+                    }
+
                     this._delegate.OnCompleted(new AsyncCompletedEventArgs(null, true, null));
                 };
         }
@@ -116,6 +128,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
             }
 
             var exception = new Exception($"Failed with status code: {info.HttpStatusCode}");
+            this._failureReported = true;
             this._delegate.OnCompleted(new AsyncCompletedEventArgs(exception, false, null));
             return true;
         }

@@ -71,8 +71,8 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                 throw new ArgumentNullException("fileName");
             }
 
-            // IsBusy is set only after Start succeeds and cleared on completion, so a start that
-            // throws leaves the client free.
+            // IsBusy is set before Start, since the request can complete on the executor before
+            // Start returns, and is cleared on completion.
             if (this.IsBusy)
             {
                 throw new NotSupportedException("cannot run new request before previous request completed");
@@ -94,8 +94,8 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
             // The request has already been built from these params, so they can be released before
             // starting it.
             requestParams.Dispose();
-            this._urlRequest.Start();
             this.IsBusy = true;
+            this._urlRequest.Start();
         }
         
 

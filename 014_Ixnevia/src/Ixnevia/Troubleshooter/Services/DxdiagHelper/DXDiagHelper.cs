@@ -88,8 +88,9 @@ namespace Ixnevia.Troubleshooter.Services.DxdiagHelper
         private static async void runDxDiag(string i_OutputPath)
         {
              ProcessHelperService ph = new ProcessHelperService();
-             // DxDiag's /t switch writes a text report to the path that follows it.
-             Process process = await ph.StartAsync(new ProcessStartInfo(Path.Combine(Path.Combine( Environment.GetEnvironmentVariable("SystemRoot"),  "System32"),  "DxDiag.exe"), "/t" + i_OutputPath), false);
+             // DxDiag's /t switch writes a text report to the path that follows it, quoted since
+             // the profile path may hold spaces.
+             Process process = await ph.StartAsync(new ProcessStartInfo(Path.Combine(Path.Combine( Environment.GetEnvironmentVariable("SystemRoot"),  "System32"),  "DxDiag.exe"), "/t \"" + i_OutputPath + "\""), false);
 
             if (process != null)
             {

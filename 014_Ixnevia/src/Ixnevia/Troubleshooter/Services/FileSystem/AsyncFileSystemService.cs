@@ -165,10 +165,8 @@ namespace Ixnevia.Troubleshooter.Services.FileSystem
                                     {
                                         using (var stream = File.OpenRead(fileName.FullName))
                                         {
-                                            // Returns the 16 hash bytes decoded with the system
-                                            // code page, not a hex string; compare only with
-                                            // values produced the same way.
-                                            return Encoding.Default.GetString(md5.ComputeHash(stream));
+                                            // The 16 hash bytes as 32 upper-case hex digits.
+                                            return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
                                         }
                                     }
                                 });

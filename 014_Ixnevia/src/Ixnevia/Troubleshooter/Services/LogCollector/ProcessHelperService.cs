@@ -122,7 +122,7 @@ namespace Ixnevia.Troubleshooter.Services.LogCollector
                         {
                             this._logger.Error($"Exception while trying to run process: {e}");
                             SentryReporter.Instance.Capture(e);
-                            return null;
+                            return Task.FromException<int>(e);
                         }
                     });
         }

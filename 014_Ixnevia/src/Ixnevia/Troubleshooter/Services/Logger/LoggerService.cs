@@ -31,9 +31,10 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
             }
             catch (Exception e)
             {
-                Error($"Error while initializing logger, {e}");
+                // The fallback file is made first, so that the error has a writer to go to.
                 logPath = Directory.GetCurrentDirectory() + "\\logs";
                 CreateLogFile(logPath);
+                Error($"Error while initializing logger, {e}");
             }
            
         }
@@ -58,7 +59,7 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
                 logFile,
                 Encoding.UTF8,
                 512,
-                true);
+                false);
 
             LogoutInitialLines();
         }
@@ -78,7 +79,7 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
         public void Log(string message, string type)
         {
             var dt = string.Format(
-                "{0:dd/MM/yyyy hh:mm:ss}",
+                "{0:dd/MM/yyyy HH:mm:ss}",
                 DateTime.Now);
 
             var log = $"{dt} ({type}) - {message}";

@@ -32,9 +32,9 @@ namespace Ixnevia.Troubleshooter.Services.RegistryHelper {
         string keyName, string value) {
       return Task.Run(() => {
         try {
-          Registry.CurrentUser
-            .OpenSubKey(keyName, true)
-            .DeleteValue(value);
+          using var subKey = Registry.CurrentUser
+            .OpenSubKey(keyName, true);
+          subKey.DeleteValue(value);
           return true;
         }
         catch {
@@ -94,9 +94,9 @@ namespace Ixnevia.Troubleshooter.Services.RegistryHelper {
         string keyName, string value) {
       return Task.Run(() => {
         try {
-          Registry.LocalMachine
-            .OpenSubKey(keyName, true)
-            .DeleteValue(value);
+          using var subKey = Registry.LocalMachine
+            .OpenSubKey(keyName, true);
+          subKey.DeleteValue(value);
           return true;
         }
         catch {

@@ -55,8 +55,12 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                 }
 
 
-                await VerifyAndCleanDir(
-                    kNameOfDownloadPath);
+                if (!await VerifyAndCleanDir(
+                    kNameOfDownloadPath))
+                {
+                    _logger.Error($"Unable to prepare the download path {kNameOfDownloadPath}");
+                    return new Tuple<bool, string>(false, FinishFailReasons.DownloadFailed.ToString());
+                }
 
                 var success = await _downloadHelper.DownloadFile(
                     new Uri(downloadURL.Replace("zip", "7z")),
@@ -216,7 +220,10 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                             "SOFTWARE\\Wow6432Node\\Ixnevia", false);
                 }
 
-                return registryKey.GetValue("CurrentVersion").ToString();
+                using (registryKey)
+                {
+                    return registryKey.GetValue("CurrentVersion").ToString();
+                }
             }
             catch (Exception ex) {
                 SentryReporter.Instance.Capture(ex);
@@ -225,7 +232,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                 var owKey = await _registryService.
                     CurrentUserOpenKey(@"SOFTWARE\Ixnevia\Ixnevia");
 
-                return owKey?.GetValue("LastRunVersion").ToString();
+                return owKey?.GetValue("LastRunVersion")?.ToString();
             }
         }
 

@@ -52,7 +52,7 @@ namespace Ixnevia.Troubleshooter.Services.SignitureHelper {
       StoreName storeName) {
       return Task.Run(() => {
         try {
-          var store = new X509Store(
+          using var store = new X509Store(
             storeName,
             StoreLocation.LocalMachine);
           store.Open(OpenFlags.ReadOnly);
@@ -93,7 +93,7 @@ namespace Ixnevia.Troubleshooter.Services.SignitureHelper {
       return Task.Run(() => {
         try {
           _logger.Info($"setting certificate CA: {filePath}");
-          var store = new X509Store(
+          using var store = new X509Store(
             StoreName.Root,
             StoreLocation.LocalMachine);
 

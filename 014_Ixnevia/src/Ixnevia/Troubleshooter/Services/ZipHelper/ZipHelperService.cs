@@ -20,7 +20,7 @@ namespace Ixnevia.Troubleshooter.Services.ZipHelper {
     public Task<Boolean> UnpackZipFile(string zipFilePath, string outputPath) {
       return Task.Run(() => {
         try {
-          var zip = Ionic.Zip.ZipFile.Read(zipFilePath);
+          using var zip = Ionic.Zip.ZipFile.Read(zipFilePath);
           _fileSystemService.CreateDirectory(
             new DirectoryInfo(outputPath));
 
@@ -45,11 +45,9 @@ namespace Ixnevia.Troubleshooter.Services.ZipHelper {
           _fileSystemService.CreateDirectory(
             new DirectoryInfo(outputPath));
 
-          _ = await Nsis7zHandler.Extract(
+          return await Nsis7zHandler.Extract(
             zipFilePath,
             outputPath);
-
-          return true;
         }
         catch (Exception ex) {
           SentryReporter.Instance.Capture(ex);
