@@ -14,7 +14,6 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
     public class CertificateValidator : IFixableTroubleshooterPlugin
     {
 
-        private List<string> missingThumbprints = new List<string>();
         private List<string> certificatesFailedSetting = new List<string>();
 
         private readonly ILoggerService _logger;
