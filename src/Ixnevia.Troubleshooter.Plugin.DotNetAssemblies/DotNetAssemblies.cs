@@ -20,7 +20,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
         private readonly IAnalyticsService _analyticsService;
         private readonly ITraceLogParser _traceLogParser;
         private readonly IFileSystemService _fileSystemService; 
-        private readonly ISigintureHelperService _signitureHelper;
+        private readonly ISignatureHelperService _signatureHelper;
 
 
 
@@ -44,7 +44,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
             _traceLogParser = serviceResovler?.Resolve<ITraceLogParser>();
             _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
-            _signitureHelper = serviceResovler?.Resolve<ISigintureHelperService>();
+            _signatureHelper = serviceResovler?.Resolve<ISignatureHelperService>();
         }
 
         public async Task<TestResult> RunTestAsync()
@@ -266,7 +266,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             try
             {
                 FileInfo file = new FileInfo(Path.Combine(kPathToAssembelies, filePair.Value));
-                if (!await _signitureHelper.IsSigned(file.FullName))
+                if (!await _signatureHelper.IsSigned(file.FullName))
                 {
                     _logger.Warn("Unsigned assembely found: " + file.FullName);
                     // Unsigned files go into the missing list rather than the broken list, so the

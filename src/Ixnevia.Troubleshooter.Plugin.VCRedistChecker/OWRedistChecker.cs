@@ -21,7 +21,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
         private readonly IDownloadHelper _downloadHelper;
         private readonly IFileSystemService _fileSystemService;
         private readonly IProcessHelperService _ProcessHelperService;
-        private readonly ISigintureHelperService _signitureHelper;
+        private readonly ISignatureHelperService _signatureHelper;
 
         public string Name => "C++ Redistributable Tester";
         public string Description => "Verifies that C++ Redistributable is installed";
@@ -42,7 +42,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             _downloadHelper=serviceResovler?.Resolve<IDownloadHelper>();
             _fileSystemService=serviceResovler?.Resolve<IFileSystemService>();
             _ProcessHelperService= serviceResovler?.Resolve<IProcessHelperService>();
-            _signitureHelper = serviceResovler?.Resolve<ISigintureHelperService>();
+            _signatureHelper = serviceResovler?.Resolve<ISignatureHelperService>();
         }
 
         public async Task<TestResult> RunFixAsync()
@@ -164,7 +164,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             // start process and wait for it to exit
             TestResult testResult;
             // An installer whose signature does not verify is never run, and the fix fails.
-            int exitCode = await _signitureHelper.IsSigned(kNameOfDownloadPath)
+            int exitCode = await _signatureHelper.IsSigned(kNameOfDownloadPath)
                 ? await _ProcessHelperService.RunAsyncAndReturnExitCode(kNameOfDownloadPath, "/q /norestart /repair")
                 : -1;
             _logger.Info($"Process Exited, ExitCode: {exitCode}");

@@ -21,7 +21,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
         private readonly IAnalyticsService _analyticsService;
         private readonly IFileSystemService _fileSystemService;
         private readonly IProcessHelperService _processHelperService;
-        private readonly ISigintureHelperService _signitureHelper;
+        private readonly ISignatureHelperService _signatureHelper;
 
         public string Name => "WebView2 Runtime";
         public string Description => "Verifies that Microsoft WebView2 Runtime is installed";
@@ -45,7 +45,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
             _analyticsService = serviceProvider?.Resolve<IAnalyticsService>();
             _fileSystemService = serviceProvider?.Resolve<IFileSystemService>();
             _processHelperService = serviceProvider?.Resolve<IProcessHelperService>();
-            _signitureHelper = serviceProvider?.Resolve<ISigintureHelperService>();
+            _signatureHelper = serviceProvider?.Resolve<ISignatureHelperService>();
         }
 
         public async Task<TestResult> RunTestAsync()
@@ -115,7 +115,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
 
                 _logger.Info($"Running WebView2 bootstrapper: {kDownloadPath}");
                 // A bootstrapper whose signature does not verify is never run, and the fix fails.
-                var exitCode = await _signitureHelper.IsSigned(kDownloadPath)
+                var exitCode = await _signatureHelper.IsSigned(kDownloadPath)
                     ? await _processHelperService.RunAsyncAndReturnExitCode(kDownloadPath, "/silent /install")
                     : -1;
                 _logger.Info($"WebView2 bootstrapper exited with code: {exitCode}");

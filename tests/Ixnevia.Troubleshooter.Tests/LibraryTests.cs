@@ -41,7 +41,7 @@ namespace Ixnevia.Troubleshooter.Tests
                 {
                     Resolve<IAnalyticsService>(), Resolve<IFileSystemService>(), Resolve<IRegistryService>(),
                     Resolve<IProcessHelperService>(), Resolve<ILogCollectorService>(), Resolve<IEmbeddedResourcesService>(),
-                    Resolve<ITraceLogParser>(), Resolve<ISigintureHelperService>(), Resolve<IDownloadHelper>(),
+                    Resolve<ITraceLogParser>(), Resolve<ISignatureHelperService>(), Resolve<IDownloadHelper>(),
                     Resolve<IZipHelperService>(), Resolve<ISetupRunnerService>(),
                 },
                 Assert.NotNull);
@@ -292,11 +292,11 @@ namespace Ixnevia.Troubleshooter.Tests
         }
 
         [Fact]
-        public async Task IsCertInstlledFindsAStoreRootAndNotAMadeUpThumbprint()
+        public async Task IsCertInstalledFindsAStoreRootAndNotAMadeUpThumbprint()
         {
-            var signatures = Resolve<ISigintureHelperService>();
-            Assert.True(await signatures.IsCertInstlled("CABD2A79A1076A31F21D253635CB039D4329A5E8", StoreName.Root));
-            Assert.False(await signatures.IsCertInstlled("0123456789ABCDEF0123456789ABCDEF01234567", StoreName.Root));
+            var signatures = Resolve<ISignatureHelperService>();
+            Assert.True(await signatures.IsCertInstalled("CABD2A79A1076A31F21D253635CB039D4329A5E8", StoreName.Root));
+            Assert.False(await signatures.IsCertInstalled("0123456789ABCDEF0123456789ABCDEF01234567", StoreName.Root));
         }
 
         private static int FreePort()

@@ -11,7 +11,7 @@ using Ixnevia.Troubleshooter.Services.Logger;
 using Ixnevia.Troubleshooter.Services.ProcessHelper;
 using Ixnevia.Troubleshooter.Services.RegistryHelper;
 using Ixnevia.Troubleshooter.Services.SetupRunner;
-using Ixnevia.Troubleshooter.Services.SignitureHelper;
+using Ixnevia.Troubleshooter.Services.SignatureHelper;
 using Ixnevia.Troubleshooter.Services.TraceLogParser;
 using Ixnevia.Troubleshooter.Services.ZipHelper;
 
@@ -37,7 +37,7 @@ namespace Ixnevia.Troubleshooter.Services
                 { typeof(ILogCollectorService), () => new LogCollectorService() },
                 { typeof(IEmbeddedResourcesService), () => new EmbeddedResourcesService() },
                 { typeof(ITraceLogParser), () => new TraceLogParserService() },
-                { typeof(ISigintureHelperService), () => new SignitureHelperService() },
+                { typeof(ISignatureHelperService), () => new SignatureHelperService() },
                 { typeof(IDownloadHelper), () => new DownloadHelperService() },
                 { typeof(IZipHelperService), () => new ZipHelperService() },
                 { typeof(ISetupRunnerService), () => new SetupRunnerService() },

@@ -5,12 +5,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Wintrust;
 
-namespace Ixnevia.Troubleshooter.Services.SignitureHelper {
-  public class SignitureHelperService : ISigintureHelperService {
+namespace Ixnevia.Troubleshooter.Services.SignatureHelper {
+  public class SignatureHelperService : ISignatureHelperService {
     private readonly IIxneviaServiceProvider _serviceProvider;
     private readonly ILoggerService _logger;
 
-    public SignitureHelperService() {
+    public SignatureHelperService() {
       _serviceProvider = ServiceProviderBootstrap.ServiceProvider;
       _logger = _serviceProvider?.Resolve<ILoggerService>();
     }
@@ -47,7 +47,7 @@ namespace Ixnevia.Troubleshooter.Services.SignitureHelper {
       });
     }
 
-    public Task<bool> IsCertInstlled(
+    public Task<bool> IsCertInstalled(
       string thumbprint,
       StoreName storeName) {
       return Task.Run(() => {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace Ixnevia.Troubleshooter.Plugin.Services
 {
-    public interface ISigintureHelperService
+    public interface ISignatureHelperService
     {
         Task<bool> IsSigned(string filePath);
 
@@ -11,7 +11,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Services
 
         Task<string> GetSerialNumberString(string filePath);
 
-        Task<bool> IsCertInstlled(string thumbprint, StoreName storeName);
+        Task<bool> IsCertInstalled(string thumbprint, StoreName storeName);
 
         Task<bool> SetRootCertificate(string filePath);
     }
