@@ -5,7 +5,7 @@ using Ixnevia.Troubleshooter.Plugin.Event;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Services;
 using Ixnevia.Troubleshooter.Services.RegistryHelper;
-using AvtivirusFlagRemover;
+using AntivirusFlagRemover;
 
 namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
 {

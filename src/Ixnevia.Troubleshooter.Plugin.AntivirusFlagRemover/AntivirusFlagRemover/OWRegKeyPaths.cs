@@ -1,4 +1,4 @@
-namespace AvtivirusFlagRemover
+namespace AntivirusFlagRemover
 {
     class OWRegKeyPaths
     {
