@@ -33,11 +33,11 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
         /// <summary>
         /// A null provider leaves every service null.
         /// </summary>
-        public OWFlagRemover(IIxneviaServiceProvider serviceResovler)
+        public OWFlagRemover(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _registryService = serviceResovler?.Resolve<IRegistryService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _registryService = serviceResolver?.Resolve<IRegistryService>();
         }
 
         public Task<TestResult> RunFixAsync()

@@ -35,11 +35,11 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
         /// </summary>
         private List<string> _flagsFound = new List<string>();
 
-        public OWCompatibilityFlagsRemover(IIxneviaServiceProvider serviceResovler)
+        public OWCompatibilityFlagsRemover(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _registryService = serviceResovler?.Resolve<IRegistryService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _registryService = serviceResolver?.Resolve<IRegistryService>();
         }
 
         public Task<TestResult> RunFixAsync()

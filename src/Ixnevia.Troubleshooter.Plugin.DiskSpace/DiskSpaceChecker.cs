@@ -59,12 +59,12 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
         /// </summary>
         public event EventHandler<TestCompletedEventArgs> TestCompleted;
 
-        public DiskSpaceChecker(IIxneviaServiceProvider serviceResovler)
+        public DiskSpaceChecker(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
-            _registryService = serviceResovler?.Resolve<IRegistryService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _fileSystemService = serviceResolver?.Resolve<IFileSystemService>();
+            _registryService = serviceResolver?.Resolve<IRegistryService>();
         }
 
         /// <summary>

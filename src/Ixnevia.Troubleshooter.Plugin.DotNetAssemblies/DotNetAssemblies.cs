@@ -37,14 +37,14 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
         public event EventHandler<TestCompletedEventArgs> TestCompleted;
         public event EventHandler<TestCompletedEventArgs> FixCompleted;
 
-        public DotNetAssemblies(IIxneviaServiceProvider serviceResovler)
+        public DotNetAssemblies(IIxneviaServiceProvider serviceResolver)
         {
             // With a null provider every service stays null, and the first use of one throws.
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _traceLogParser = serviceResovler?.Resolve<ITraceLogParser>();
-            _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
-            _signatureHelper = serviceResovler?.Resolve<ISignatureHelperService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _traceLogParser = serviceResolver?.Resolve<ITraceLogParser>();
+            _fileSystemService = serviceResolver?.Resolve<IFileSystemService>();
+            _signatureHelper = serviceResolver?.Resolve<ISignatureHelperService>();
         }
 
         public async Task<TestResult> RunTestAsync()

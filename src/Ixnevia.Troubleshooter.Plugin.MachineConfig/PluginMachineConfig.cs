@@ -82,13 +82,13 @@ namespace Ixnevia.Troubleshooter.Plugin.MachineConfig
             get { return OrderPreference.High; }
         }
 
-        public PluginMachineConfig(IIxneviaServiceProvider serviceResovler)
+        public PluginMachineConfig(IIxneviaServiceProvider serviceResolver)
         {
             // A null provider leaves every service null.
-            _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
-            _embeddedResourcesService = serviceResovler?.Resolve<IEmbeddedResourcesService>();
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
+            _fileSystemService = serviceResolver?.Resolve<IFileSystemService>();
+            _embeddedResourcesService = serviceResolver?.Resolve<IEmbeddedResourcesService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
         }
 
         /// <summary>

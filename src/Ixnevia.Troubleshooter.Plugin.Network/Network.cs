@@ -67,12 +67,12 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
         public event System.EventHandler<TestCompletedEventArgs> TestCompleted;
         public event System.EventHandler<TestCompletedEventArgs> FixCompleted;
 
-        public Network(IIxneviaServiceProvider serviceResovler)
+        public Network(IIxneviaServiceProvider serviceResolver)
         {
             // A null provider leaves all three services null.
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _fileSystemService = serviceResolver?.Resolve<IFileSystemService>();
         }
 
         public async Task<TestResult> RunTestAsync()

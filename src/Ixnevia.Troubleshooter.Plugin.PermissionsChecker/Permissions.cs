@@ -38,13 +38,13 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
 
         public string IssueText => "";
 
-        public Permissions(IIxneviaServiceProvider serviceResovler)
+        public Permissions(IIxneviaServiceProvider serviceResolver)
         {
             // With a null provider every service stays null.
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
-            _registryService = serviceResovler?.Resolve<IRegistryService>();
-            _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
+            _registryService = serviceResolver?.Resolve<IRegistryService>();
+            _fileSystemService = serviceResolver?.Resolve<IFileSystemService>();
         }
 
         public async Task<TestResult> RunFixAsync()

@@ -48,10 +48,10 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
         public event EventHandler<TestCompletedEventArgs> TestCompleted;
         public event EventHandler<TestCompletedEventArgs> FixCompleted;
 
-        public CertificateValidator(IIxneviaServiceProvider serviceResovler)
+        public CertificateValidator(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService = serviceResovler?.Resolve<IAnalyticsService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService = serviceResolver?.Resolve<IAnalyticsService>();
         }
 
 

@@ -35,14 +35,14 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
         private string kNameOfRedistChecker = "checkRedist_package.exe";
         private string kNameOfDownloadPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)+ @"\ixnevia\Troubleshooter\vcRedist.exe";
 
-        public OWRedistChecker(IIxneviaServiceProvider serviceResovler)
+        public OWRedistChecker(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
-            _analyticsService=serviceResovler?.Resolve<IAnalyticsService>();
-            _downloadHelper=serviceResovler?.Resolve<IDownloadHelper>();
-            _fileSystemService=serviceResovler?.Resolve<IFileSystemService>();
-            _ProcessHelperService= serviceResovler?.Resolve<IProcessHelperService>();
-            _signatureHelper = serviceResovler?.Resolve<ISignatureHelperService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
+            _analyticsService=serviceResolver?.Resolve<IAnalyticsService>();
+            _downloadHelper=serviceResolver?.Resolve<IDownloadHelper>();
+            _fileSystemService=serviceResolver?.Resolve<IFileSystemService>();
+            _ProcessHelperService= serviceResolver?.Resolve<IProcessHelperService>();
+            _signatureHelper = serviceResolver?.Resolve<ISignatureHelperService>();
         }
 
         public async Task<TestResult> RunFixAsync()

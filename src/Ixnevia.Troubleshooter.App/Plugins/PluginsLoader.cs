@@ -49,9 +49,9 @@ namespace Ixnevia.Troubleshooter.App.Plugins
     {
         private readonly ILoggerService _logger;
 
-        public PluginsLoader(IIxneviaServiceProvider serviceResovler)
+        public PluginsLoader(IIxneviaServiceProvider serviceResolver)
         {
-            _logger = serviceResovler?.Resolve<ILoggerService>();
+            _logger = serviceResolver?.Resolve<ILoggerService>();
         }
 
         public IEnumerable<ITroubleshooterPlugin> LoadPlugins(string pluginsDirectory, IIxneviaServiceProvider serviceProvider)
