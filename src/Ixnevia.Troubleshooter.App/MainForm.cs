@@ -31,7 +31,7 @@ namespace Ixnevia.Troubleshooter.App
                 AddPluginRow(pluginController);
             }
 
-            _pluginsController.Delagte = this;
+            _pluginsController.Delegate = this;
         }
 
         public bool IsFirstTimeTest { get; set; } = true;

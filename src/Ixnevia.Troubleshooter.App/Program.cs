@@ -19,7 +19,7 @@ namespace Ixnevia.Troubleshooter.App
             {
                 // Runs before the UI starts; a failed init is swallowed so reporting never blocks
                 // startup.
-                InitSenrty();
+                InitSentry();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
@@ -59,7 +59,7 @@ namespace Ixnevia.Troubleshooter.App
             return shouldRunTester;
         }
 
-        private static void InitSenrty()
+        private static void InitSentry()
         {
             try
             {

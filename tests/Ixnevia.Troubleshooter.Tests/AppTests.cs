@@ -188,7 +188,7 @@ namespace Ixnevia.Troubleshooter.Tests
 
             public MainPluginsController Controller()
             {
-                return new MainPluginsController(_plugins) { Delagte = this };
+                return new MainPluginsController(_plugins) { Delegate = this };
             }
 
             public void WaitForJob(string job)

@@ -98,7 +98,7 @@ namespace Ixnevia.Troubleshooter.Tests
         {
             using (new WorkingFolder(TestSupport.OutFolder))
             {
-                var windows = new AppManifest().RetreiveWindows();
+                var windows = new AppManifest().RetrieveWindows();
                 Assert.Equal(new[] { "index", "summary" }, windows.Keys.OrderBy(name => name));
                 Assert.False(windows["index"].IsModal);
                 Assert.True(windows["summary"].IsModal);

@@ -30,22 +30,22 @@ namespace Ixnevia.Troubleshooter.App.Plugins
         private const string kJSCallbackJobFinished = "EVENT_JOB_FINISHED";
         private const string kJSCallbackJobStarted = "EVENT_JOB_STARTED";
         /* callback delegate to front end */
-        private IJSCallbackDelegate _delagte;
+        private IJSCallbackDelegate _delegate;
 
         public IEnumerable<IPluginController> Plugins
         {
             get { return this._pluginsControllers; }
         }
 
-        public IJSCallbackDelegate Delagte
+        public IJSCallbackDelegate Delegate
         {
             get
             {
-                return _delagte;
+                return _delegate;
             }
             set
             {
-                _delagte = value;
+                _delegate = value;
                 foreach (var pluginController in _pluginsControllers)
                 {
                     pluginController.Delegate = value;
@@ -194,12 +194,12 @@ namespace Ixnevia.Troubleshooter.App.Plugins
 
         private void NotifyJobFinished(string pluginResult)
         {
-            this.Delagte.OnEvent(kJSCallbackJobFinished, new[] { JsonConvert.SerializeObject(new { testResult = pluginResult }) });
+            this.Delegate.OnEvent(kJSCallbackJobFinished, new[] { JsonConvert.SerializeObject(new { testResult = pluginResult }) });
         }
 
         private void NotifyJobStarted(string pluginResult)
         {
-            this.Delagte.OnEvent(kJSCallbackJobStarted, new[] { JsonConvert.SerializeObject(new { testResult = pluginResult }) });
+            this.Delegate.OnEvent(kJSCallbackJobStarted, new[] { JsonConvert.SerializeObject(new { testResult = pluginResult }) });
         }
 
         private void Initialize(IEnumerable<ITroubleshooterPlugin> plugins)

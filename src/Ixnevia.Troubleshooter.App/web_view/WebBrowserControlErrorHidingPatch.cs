@@ -9,7 +9,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
     /// Polls every 500 ms and hides a nested "Shell Embedding" child window inside the browser
     /// control.
     /// </summary>
-    public class WebbrowserControlErrorHidingPatch
+    public class WebBrowserControlErrorHidingPatch
     {
         [DllImport("user32.dll", SetLastError = true)]
         private static extern IntPtr FindWindowEx(IntPtr parentHandle, IntPtr childAfter, string className,
@@ -41,7 +41,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
         private WebBrowser _webBrowserControl;
         private System.Timers.Timer _timer;
 
-        public WebbrowserControlErrorHidingPatch(WebBrowser webBrowserControl)
+        public WebBrowserControlErrorHidingPatch(WebBrowser webBrowserControl)
         {
             _webBrowserControl = webBrowserControl;
         }

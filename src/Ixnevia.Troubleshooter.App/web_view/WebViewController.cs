@@ -129,7 +129,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
         /// </summary>
         private bool InitializeWindows()
         {
-            _windowsDictionary = _manifest.RetreiveWindows();
+            _windowsDictionary = _manifest.RetrieveWindows();
 
             if (_windowsDictionary == null)
             {

@@ -22,7 +22,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
         private WebBrowserExtended _webBrowser;
         private AppManifestWindow _properties;
         private object _scriptingObject;
-        private WebbrowserControlErrorHidingPatch _webbrowserErrHidingPatch;
+        private WebBrowserControlErrorHidingPatch _webBrowserErrorHidingPatch;
 
         private readonly IIxneviaServiceProvider _serviceProvider;
         private readonly ILoggerService _logger;
@@ -59,7 +59,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
                 // navigation error.
                 _webBrowser.NavigateError += WebBrowser_NavigateError;
                 _webBrowser.DocumentCompleted += WebBrowserControl_DocumentCompleted;
-                _webbrowserErrHidingPatch = new WebbrowserControlErrorHidingPatch(_webBrowser);
+                _webBrowserErrorHidingPatch = new WebBrowserControlErrorHidingPatch(_webBrowser);
                 _webBrowser.DocumentTitleChanged += WebBrowser_DocumentTitleChanged;
             }
             catch
@@ -249,7 +249,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
             // Before then, a failed first load hides the window and reports it to the delegate.
             if (Visible)
             {
-                _webbrowserErrHidingPatch.Start();
+                _webBrowserErrorHidingPatch.Start();
                 // The webbrowser navigates to about:blank when navigation error
                 // occurs. Cancelling the error fixes this.
                 e.Cancel = true;

@@ -33,7 +33,7 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.manifest
         /// Returns null when no manifest is found in either directory. Callers treat null as a
         /// failed setup.
         /// </summary>
-        public Dictionary<string, AppManifestWindow> RetreiveWindows()
+        public Dictionary<string, AppManifestWindow> RetrieveWindows()
         {
             FileInfo manifestFile = new FileInfo(string.Format(kManifestFileFormat, _path));
 

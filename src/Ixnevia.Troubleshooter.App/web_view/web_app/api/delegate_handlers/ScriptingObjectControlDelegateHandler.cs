@@ -18,7 +18,7 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
         private readonly IJSCallbackDelegate _mainControl;
         private readonly WebBrowser _webBrowser;
         private readonly WindowBase _window;
-        private MainPluginsController _pluginsControler;
+        private MainPluginsController _pluginsController;
         private readonly IIxneviaServiceProvider _serviceProvider = ServiceProviderBootstrap.ServiceProvider;
         private bool _firstTimeTest = true;
         private ILogCollectorService _logCollector;
@@ -39,8 +39,8 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
 	        _logger = _serviceProvider?.Resolve<ILoggerService>();
 			_logCollector = _serviceProvider?.Resolve<ILogCollectorService>();
 			_analyticsService = _serviceProvider?.Resolve<IAnalyticsService>();
-			this._pluginsControler = mainPluginController;
-            _pluginsControler.Delagte = this;
+			this._pluginsController = mainPluginController;
+            _pluginsController.Delegate = this;
             this._webBrowser = webBrowser;
             this._mainControl = mainController;
             this._window = window;
@@ -121,10 +121,10 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
 
         public string GetPlugins()
         {
-            var plugins = new object[_pluginsControler.Plugins.Count()];
+            var plugins = new object[_pluginsController.Plugins.Count()];
             var idCounter = 0;
 
-            foreach (var plugin in this._pluginsControler.Plugins)
+            foreach (var plugin in this._pluginsController.Plugins)
             {
                 plugins[idCounter] = new
                 {
@@ -147,22 +147,22 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
 
         public void TestForIssues()
         {
-            this._pluginsControler.TestForIssues();
+            this._pluginsController.TestForIssues();
         }
 
         public void FixIssues()
         {
-            this._pluginsControler.FixSelectedIssues();
+            this._pluginsController.FixSelectedIssues();
         }
 
         public void AddToSelection(string pluginController)
         {
-            this._pluginsControler.AddToSelection(pluginController);
+            this._pluginsController.AddToSelection(pluginController);
         }
 
         public void RemoveFromSelection(string pluginController)
         {
-            this._pluginsControler.RemoveFromSelection(pluginController);
+            this._pluginsController.RemoveFromSelection(pluginController);
         }
 
         public void RetestForIssues()
