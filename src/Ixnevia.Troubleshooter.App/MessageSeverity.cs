@@ -8,7 +8,7 @@ namespace Ixnevia.Troubleshooter.App
         Default = Info,
         Debug = 0,
         Info,
-        Warnning,
+        Warning,
         Error,
     }
 }

@@ -111,14 +111,14 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(10, "Starting Fix", "Fix"));
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(0, message, "Fix"));
                 // DeleteOwFlag catches its own exceptions; a failed deletion fails the fix.
-                var sucess = true;
+                var success = true;
                 foreach (var ixneviaFlag in _flagsFound)
                 {
-                    sucess &= await DeleteOwFlag(ixneviaFlag);
+                    success &= await DeleteOwFlag(ixneviaFlag);
                 }
 
-                message = sucess ? "Issue has been resolved" : "Unable to resolve issue";
-                fixResult = new TestResult(sucess, message);
+                message = success ? "Issue has been resolved" : "Unable to resolve issue";
+                fixResult = new TestResult(success, message);
             }
             catch (Exception e)
             {

@@ -84,8 +84,8 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
                 // with fewer than 300,000,000 free bytes fails.
                 var message = "No Issues Detected";
 
-                // Gets all drivers, needed later if Ixnevia isn't installed
-                var allDrivers = DriveInfo.GetDrives();
+                // Gets all drives, needed later if Ixnevia isn't installed
+                var allDrives = DriveInfo.GetDrives();
 
                 // Gets the Ixnevia directory path
                 var ixneviaDirectory = await GetOwDirectoryPath();
@@ -116,10 +116,10 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
                     var owDriveName = await GetDriveFromPath(ixneviaDirectory);
 
                     // Expected-to-check drives count
-                    int checkedDrives = allDrivers.Length;
+                    int checkedDrives = allDrives.Length;
 
                     // For each drive - check for minimum disk space
-                    foreach (var drive in allDrivers)
+                    foreach (var drive in allDrives)
                     {
                         // Changes progress
                         TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100 / checkedDrives, $"Checking drive {drive.Name} ", "Test"));

@@ -24,9 +24,9 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
 
 
 
-        private string kPathToAssembelies = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),@"Microsoft.NET\assembly\GAC_MSIL");
-        private readonly ArrayList brokenAssembelies = new ArrayList();
-        private readonly ArrayList missingAssembelies = new ArrayList();
+        private string kPathToAssemblies = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),@"Microsoft.NET\assembly\GAC_MSIL");
+        private readonly ArrayList brokenAssemblies = new ArrayList();
+        private readonly ArrayList missingAssemblies = new ArrayList();
 
         public string Name => ".NET Assemblies";
         public string Description => "Verifies the integrity of .Net Assemeblies";
@@ -58,18 +58,18 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                 
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(1, "Checking logs for issues", "Test"));
                 bool traceErrorsFound = FindAssemblyErrorInTrace();
-                bool assemelyBroken = await CheckAssembleies();
-                foreach (string brokenAssemblyName in brokenAssembelies)
+                bool assemblyBroken = await CheckAssemblies();
+                foreach (string brokenAssemblyName in brokenAssemblies)
                 {
                     TrackBrokenAssembly(brokenAssemblyName);
                 }
 
-                foreach (string brokenAssemblyName in missingAssembelies)
+                foreach (string brokenAssemblyName in missingAssemblies)
                 {
                     TrackMissingAssembly(brokenAssemblyName);
                 }
 
-                if (traceErrorsFound || assemelyBroken)
+                if (traceErrorsFound || assemblyBroken)
                 {
                     result = new TestResult(false, IssueText);
                 }
@@ -96,17 +96,17 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                 // The fix only works from the list filled by the latest RunTestAsync, so with no
                 // prior test run, or a run that found nothing, it reports failure with this
                 // message.
-                if (missingAssembelies.Count == 0)
+                if (missingAssemblies.Count == 0)
                 {
                     throw new Exception("Unable To perform Fix, Missing assemebelies count = 0");
                 }
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(1, "Starting Fix", "Fix"));
                 var allRestored = true;
-                foreach (string assembely in missingAssembelies)
+                foreach (string assembly in missingAssemblies)
                 {
                     // Bundled copies are looked up relative to the current working directory, in
                     // the Assembelies subfolder, under the same file name.
-                    FileInfo backupFile = new FileInfo(Path.Combine(Directory.GetCurrentDirectory(), @"Assembelies\"+assembely));
+                    FileInfo backupFile = new FileInfo(Path.Combine(Directory.GetCurrentDirectory(), @"Assembelies\"+assembly));
 
                     if (!await _fileSystemService.ExistsAsync(backupFile))
                     {
@@ -116,14 +116,14 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                         allRestored = false;
                         continue;
                     }
-                    // The name stored in missingAssembelies is used as a key into
+                    // The name stored in missingAssemblies is used as a key into
                     // Constants.AssemblyNames, so a name that is not a key throws and ends the
                     // whole fix with a failed result.
-                    FileInfo destFile = new FileInfo(Path.Combine(kPathToAssembelies, Constants.AssemblyNames[assembely]));
+                    FileInfo destFile = new FileInfo(Path.Combine(kPathToAssemblies, Constants.AssemblyNames[assembly]));
                     _logger.Info($"Copying missing Assembliy, file: {backupFile}, Destination: {destFile} ");
                     await _fileSystemService.CopyToAsync(backupFile, destFile);
 
-                    TrackPatchedAssembely(backupFile.Name);
+                    TrackPatchedAssembly(backupFile.Name);
                 }
 
                 result = allRestored ? new TestResult(true, "Issue has been resolved") : new TestResult(false, "Unable to resolve issue");
@@ -149,11 +149,11 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
         }
 
 
-        private void TrackPatchedAssembely(string component)
+        private void TrackPatchedAssembly(string component)
         {
             // For example, "A.B.dll" is sent as "A_B_dll".
             string eventType = component.Replace('.', '_');
-            _analyticsService.SendAnalytics((int)TrackingKinds.MissingAssembelyPatched, eventType, true);
+            _analyticsService.SendAnalytics((int)TrackingKinds.MissingAssemblyPatched, eventType, true);
         }
 
 
@@ -210,32 +210,32 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
                     // comma after the quote.
                     var ms = r.Matches(_traceLogParser.CurrentLine);
                     // Names repeated across log lines are recorded once.
-                    if (ms.Count >0 && !brokenAssembelies.Contains(ms[0].Groups[1].Value))
+                    if (ms.Count >0 && !brokenAssemblies.Contains(ms[0].Groups[1].Value))
                     {
                         _logger.Warn("Found missing assembely in trace log: " + ms[0].Groups[1].Value );
-                        brokenAssembelies.Add(ms[0].Groups[1].Value);
+                        brokenAssemblies.Add(ms[0].Groups[1].Value);
                     }
                 }
             }
-            return brokenAssembelies.Count > 0;
+            return brokenAssemblies.Count > 0;
 
         }
 
-        private async Task<bool> CheckAssembleies()
+        private async Task<bool> CheckAssemblies()
         {
             try
             {
                 foreach (var file in Constants.AssemblyNames)
                 {
                     // The signature is only checked on files that exist.
-                    if (await IsAssembelyFound(file))
+                    if (await IsAssemblyFound(file))
                     {
-                        await IsAssembelyBroken(file);
+                        await IsAssemblyBroken(file);
                     }
                 }
                 // Only missing or unsigned files count here; trace-log findings are reported
                 // separately. Any exception counts as no issue found.
-                return missingAssembelies.Count > 0;
+                return missingAssemblies.Count > 0;
             }
             catch
             {
@@ -243,9 +243,9 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             }
         }
 
-        private async Task<bool> IsAssembelyFound(KeyValuePair<string, string> filePair)
+        private async Task<bool> IsAssemblyFound(KeyValuePair<string, string> filePair)
         {
-            var je = Path.Combine(kPathToAssembelies, filePair.Value); 
+            var je = Path.Combine(kPathToAssemblies, filePair.Value); 
             FileInfo file = new FileInfo(je);
             var dirExists = await _fileSystemService.ExistsAsync(file.Directory);
             var fileExists = await _fileSystemService.ExistsAsync(file);
@@ -253,25 +253,25 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             // recorded.
             if (!dirExists || !fileExists)
             {
-                missingAssembelies.Add(file.Name);
+                missingAssemblies.Add(file.Name);
                 _logger.Warn("missing assembely found: " + file.FullName);
                 return false;
             }
             return true;
         }
 
-        private async Task<bool> IsAssembelyBroken(KeyValuePair<string, string> filePair)
+        private async Task<bool> IsAssemblyBroken(KeyValuePair<string, string> filePair)
         {
             
             try
             {
-                FileInfo file = new FileInfo(Path.Combine(kPathToAssembelies, filePair.Value));
+                FileInfo file = new FileInfo(Path.Combine(kPathToAssemblies, filePair.Value));
                 if (!await _signatureHelper.IsSigned(file.FullName))
                 {
                     _logger.Warn("Unsigned assembely found: " + file.FullName);
                     // Unsigned files go into the missing list rather than the broken list, so the
                     // fix overwrites them with the bundled copy just like absent files.
-                    missingAssembelies.Add(file.Name);
+                    missingAssemblies.Add(file.Name);
                     return true;
                 }
                 return false;
@@ -280,7 +280,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             {
                 // A file whose signature cannot be checked counts as unsigned.
                 _logger.Warn($"Unable to check the signature of {filePair.Value}: {e.Message}");
-                missingAssembelies.Add(Path.GetFileName(filePair.Value));
+                missingAssemblies.Add(Path.GetFileName(filePair.Value));
                 return true;
             }
             
@@ -288,8 +288,8 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
        
         private void ClearLists()
         {
-            brokenAssembelies.Clear();
-            missingAssembelies.Clear();
+            brokenAssemblies.Clear();
+            missingAssemblies.Clear();
         }
     }
 }

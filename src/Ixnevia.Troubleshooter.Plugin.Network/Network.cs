@@ -138,7 +138,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
             return testResult;
         }
 
-        private void CheckForProxyies()
+        private void CheckForProxies()
         {
             Uri url = new Uri("https://" + Constants.TestingDomain);
 
@@ -178,7 +178,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
                     _logger.Info($"Hosts: {Convert.ToBase64String(fileContent)}");
                 }
 
-                CheckForProxyies();
+                CheckForProxies();
             }
             catch (Exception ex)
             {

@@ -63,11 +63,11 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                 {
                     // Each recorded rule is fixed in turn. The fix succeeds only when every folder
                     // that failed the test has a deny rule recorded and every rule is fixed.
-                    var allSuccessfull = MissingPermissionsRules.Count == MissingPermissions.Count;
+                    var allSuccessful = MissingPermissionsRules.Count == MissingPermissions.Count;
                     foreach (PathRules rulesPath in MissingPermissionsRules)
                     {
-                        var isSuccessfull = SetFolderPermissions(rulesPath);
-                        if (isSuccessfull)
+                        var isSuccessful = SetFolderPermissions(rulesPath);
+                        if (isSuccessful)
                         {
                             statusMessage = "Issue has been resolved";
                         }
@@ -76,11 +76,11 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                             statusMessage = "Unable to resolve issue";
                         }
                         _logger.Info("Directory Permissions Fix result, " + statusMessage);
-                        allSuccessfull &= isSuccessfull;
+                        allSuccessful &= isSuccessful;
                     }
 
-                    statusMessage = allSuccessfull ? "Issue has been resolved" : "Unable to resolve issue";
-                    returnMessage = new TestResult(allSuccessfull, statusMessage);
+                    statusMessage = allSuccessful ? "Issue has been resolved" : "Unable to resolve issue";
+                    returnMessage = new TestResult(allSuccessful, statusMessage);
                 }
             }
             catch (Exception ex)
@@ -278,7 +278,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                      FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                      PropagationFlags.None, AccessControlType.Allow);
 
-                var administratorsAccesRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                var administratorsAccessRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                      FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                      PropagationFlags.None, AccessControlType.Allow);
 
@@ -287,7 +287,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                      PropagationFlags.None, AccessControlType.Allow);
 
                 aclSettings.AddAccessRule(usersAccessRule);
-                aclSettings.AddAccessRule(administratorsAccesRule);
+                aclSettings.AddAccessRule(administratorsAccessRule);
                 aclSettings.AddAccessRule(systemAccessRule);
 
                 // Writing the ACL can throw, for example without rights to change permissions. Any

@@ -20,13 +20,13 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
         private readonly IAnalyticsService _analyticsService;
         private readonly IDownloadHelper _downloadHelper;
         private readonly IFileSystemService _fileSystemService;
-        private readonly IProcessHelperService _ProcessHelperService;
+        private readonly IProcessHelperService _processHelperService;
         private readonly ISignatureHelperService _signatureHelper;
 
         public string Name => "C++ Redistributable Tester";
         public string Description => "Verifies that C++ Redistributable is installed";
         public Category Category => Category.Ixnevia;
-        public OrderPreference OrderPreference => OrderPreference.MEDIUM;
+        public OrderPreference OrderPreference => OrderPreference.Medium;
         public string IssueText => "";
 
         public event EventHandler<TestCompletedEventArgs> FixCompleted;
@@ -41,7 +41,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             _analyticsService=serviceResolver?.Resolve<IAnalyticsService>();
             _downloadHelper=serviceResolver?.Resolve<IDownloadHelper>();
             _fileSystemService=serviceResolver?.Resolve<IFileSystemService>();
-            _ProcessHelperService= serviceResolver?.Resolve<IProcessHelperService>();
+            _processHelperService= serviceResolver?.Resolve<IProcessHelperService>();
             _signatureHelper = serviceResolver?.Resolve<ISignatureHelperService>();
         }
 
@@ -110,7 +110,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
                     if (!await _fileSystemService.ExistsAsync(new FileInfo(relativePathToExe)))
                         throw new Exception();
 
-                    int  exitCode = await _ProcessHelperService.RunAsyncAndReturnExitCode(relativePathToExe, "");
+                    int  exitCode = await _processHelperService.RunAsyncAndReturnExitCode(relativePathToExe, "");
 
                     _logger.Info($"RedistCheker exited with exit Code:{exitCode}");
                     if (exitCode != 0)
@@ -165,7 +165,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             TestResult testResult;
             // An installer whose signature does not verify is never run, and the fix fails.
             int exitCode = await _signatureHelper.IsSigned(kNameOfDownloadPath)
-                ? await _ProcessHelperService.RunAsyncAndReturnExitCode(kNameOfDownloadPath, "/q /norestart /repair")
+                ? await _processHelperService.RunAsyncAndReturnExitCode(kNameOfDownloadPath, "/q /norestart /repair")
                 : -1;
             _logger.Info($"Process Exited, ExitCode: {exitCode}");
             if (exitCode == 3010)

@@ -15,7 +15,6 @@ namespace Ixnevia.Troubleshooter.Plugin
         Default = None,
         Normal = None,
         Medium = None,
-        MEDIUM = None,
         High = None,
         Machine = None,
         Dependency = None,

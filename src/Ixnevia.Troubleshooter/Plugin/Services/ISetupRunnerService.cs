@@ -6,7 +6,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Services
 {
     public interface ISetupRunnerService
     {
-        Task<Tuple<bool, string>> DownloadAndinstall(
+        Task<Tuple<bool, string>> DownloadAndInstall(
             object sender,
             string installDir,
             EventHandler<TestProgressEventArgs> progressCallback);

@@ -16,9 +16,9 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
         BrokenAssembly = 400032,
         BrokenIntegrity = 400034,
         MissingFile = 400035,
-        MissingAssembelyPatched = 400036,
+        MissingAssemblyPatched = 400036,
         SetupDownloadFailed = 400049,
-        installedBellowMinimum = 400050,
+        installedBelowMinimum = 400050,
         MissingAssembly = 400052,
     }
 }

@@ -14,7 +14,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
     {
         private const int kReadBufferLength = 100 * 1024;
         private readonly IDownloadFileAsyncCallbacksDelegate _delegate;
-        private BinaryWriter _binaryWritter;
+        private BinaryWriter _binaryWriter;
         private long _contentLength;
         private long _totalBytesRead;
         private bool _failureReported;
@@ -53,7 +53,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                     {
                         // The file is created only after the status and length checks pass, so a
                         // failed response never truncates an existing file.
-                        this._binaryWritter = new BinaryWriter(File.Open(fileName.FullName, FileMode.Create));
+                        this._binaryWriter = new BinaryWriter(File.Open(fileName.FullName, FileMode.Create));
                     }
                     catch (Exception ex)
                     {
@@ -76,7 +76,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                     // rounded.
                     var progressPercentage = (int)(((double)this._totalBytesRead / this._contentLength) * 100);
                     var data = byteBuffer.GetData();
-                    this._binaryWritter.Write(data, 0, (int)bytesRead);
+                    this._binaryWriter.Write(data, 0, (int)bytesRead);
                     var args = new CronetDownloadProgressChangedEventArgs(progressPercentage,
                         this._totalBytesRead, this._contentLength);
                     this._delegate.OnProgress(args);
@@ -136,13 +136,13 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
         private void Cleanup()
         {
             // Null when the response failed before the file was opened.
-            if (this._binaryWritter == null)
+            if (this._binaryWriter == null)
             {
                 return;
             }
 
-            this._binaryWritter.Close();
-            this._binaryWritter.Dispose();
+            this._binaryWriter.Close();
+            this._binaryWriter.Dispose();
         }
     }
 }

@@ -18,29 +18,29 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
         private readonly ILoggerService _logger;
         private readonly IFileSystemService _fileSystemService;
         private readonly IRegistryService _registryService;
-        private readonly IProcessHelperService _ProcessHelperService;
+        private readonly IProcessHelperService _processHelperService;
         private readonly IDownloadHelper _downloadHelper;
         private readonly IZipHelperService _zipHelper;
 
-        private static string kBaseNameOffDownloadPath =
+        private static string kBaseNameOfDownloadPath =
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
             + "\\ixnevia\\Troubleshooter\\IxneviaSetup";
         private static string kNameOfDownloadPath =
-        $"{kBaseNameOffDownloadPath}_0.7z";
+        $"{kBaseNameOfDownloadPath}_0.7z";
         private static string kNameOfSetupExe =
-            kBaseNameOffDownloadPath + "\\IxneviaSetup.exe";
+            kBaseNameOfDownloadPath + "\\IxneviaSetup.exe";
 
         public SetupRunnerService() {
             _serviceProvider = ServiceProviderBootstrap.ServiceProvider;
             _logger = _serviceProvider?.Resolve<ILoggerService>();
             _fileSystemService = _serviceProvider?.Resolve<IFileSystemService>();
             _registryService = _serviceProvider?.Resolve<IRegistryService>();
-            _ProcessHelperService = _serviceProvider?.Resolve<IProcessHelperService>();
+            _processHelperService = _serviceProvider?.Resolve<IProcessHelperService>();
             _downloadHelper = _serviceProvider?.Resolve<IDownloadHelper>();
             _zipHelper = _serviceProvider?.Resolve<IZipHelperService>();
         }
 
-        public async Task<Tuple<bool,string>> DownloadAndinstall(
+        public async Task<Tuple<bool,string>> DownloadAndInstall(
             object sender,
             string installDir,
             EventHandler<TestProgressEventArgs> progressCallback) {
@@ -88,15 +88,15 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
 
               _logger.Info($"Extracting Setup");
 
-                var extractSucessful = await _zipHelper.UnpackWith7z(
+                var extractSuccessful = await _zipHelper.UnpackWith7z(
                     kNameOfDownloadPath ,
-                    kBaseNameOffDownloadPath
+                    kBaseNameOfDownloadPath
                 );
 
 
-                if (!extractSucessful)
+                if (!extractSuccessful)
                 {
-                    _logger.Error($"Unable to extract installer setup {downloadURL} into path {kBaseNameOffDownloadPath}");
+                    _logger.Error($"Unable to extract installer setup {downloadURL} into path {kBaseNameOfDownloadPath}");
                     return new Tuple<bool, string>(false, FinishFailReasons.UnzipFailed.ToString());
                 }
 
@@ -115,7 +115,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                   "Fix"));
 
               string setupArgs = GetSetupArgs(installDir);
-                var exitCode = await _ProcessHelperService.RunAsyncAndReturnExitCode(
+                var exitCode = await _processHelperService.RunAsyncAndReturnExitCode(
                     kNameOfSetupExe,
                     setupArgs);
 
@@ -156,9 +156,9 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                             $"{kNameOfDownloadPath}_bak_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
                     await _fileSystemService.MoveToAsync(assuredFile, backupFileInfo);
                 }
-                if (await _fileSystemService.ExistsAsync(new DirectoryInfo(kBaseNameOffDownloadPath)))
+                if (await _fileSystemService.ExistsAsync(new DirectoryInfo(kBaseNameOfDownloadPath)))
                 {
-                    await _fileSystemService.DeleteAsync(new DirectoryInfo(kBaseNameOffDownloadPath));
+                    await _fileSystemService.DeleteAsync(new DirectoryInfo(kBaseNameOfDownloadPath));
                 }
 
                 return true;
@@ -184,7 +184,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
             }
 
             string setupArgs = GetSetupArgs(installDir);
-            return await _ProcessHelperService.RunAsyncAndReturnExitCode(
+            return await _processHelperService.RunAsyncAndReturnExitCode(
               setupFilepath,
               setupArgs);
         }
