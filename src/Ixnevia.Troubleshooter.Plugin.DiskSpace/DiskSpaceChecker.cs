@@ -243,10 +243,10 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
 
             // FullName turns a relative path into an absolute one against the current directory
             // before the root is taken. An invalid path throws here and is caught by RunTestAsync.
-            FileInfo di = new FileInfo(path);
+            FileInfo fileInfo = new FileInfo(path);
 
 
-            return await _fileSystemService.GetPathRoot(di.FullName);
+            return await _fileSystemService.GetPathRoot(fileInfo.FullName);
         }
 
 

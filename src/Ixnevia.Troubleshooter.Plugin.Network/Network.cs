@@ -77,7 +77,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
 
         public async Task<TestResult> RunTestAsync()
         {
-            ArrayList failedFiles = new ArrayList();
+            ArrayList failedDomains = new ArrayList();
             bool issuesFound = false;
             TestResult testResult;
 
@@ -112,13 +112,13 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
                         {
                             SentryReporter.Instance.Capture(ex);
                             _logger.Error($"Host, '{domain}' cannot be resolved {ex}");
-                            failedFiles.Add(domain);
+                            failedDomains.Add(domain);
                         }
                     }
 
                     // issuesFound is always false inside this block, so the result depends only on
                     // whether any domain failed to resolve.
-                    testResult = !issuesFound && failedFiles.Count <= 0 ? new TestResult(true, "No Issues Detected") : new TestResult(false, IssueText);
+                    testResult = !issuesFound && failedDomains.Count <= 0 ? new TestResult(true, "No Issues Detected") : new TestResult(false, IssueText);
                 }
 
             }
@@ -142,11 +142,11 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
         {
             Uri url = new Uri("https://" + Constants.TestingDomain);
 
-            IWebProxy prox = WebRequest.GetSystemWebProxy();
+            IWebProxy proxy = WebRequest.GetSystemWebProxy();
 
             // True means requests to the test domain go direct rather than through the system
             // proxy.
-            bool isBypassed = prox.IsBypassed(url);
+            bool isBypassed = proxy.IsBypassed(url);
 
             if (isBypassed)
             {

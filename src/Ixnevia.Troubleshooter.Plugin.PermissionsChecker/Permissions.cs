@@ -49,7 +49,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
 
         public async Task<TestResult> RunFixAsync()
         {
-            var returnMessage = new TestResult(true, "nothing to fix");
+            var result = new TestResult(true, "nothing to fix");
             var statusMessage = "Fixing";
             try
             {
@@ -57,7 +57,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                 // Returning here skips the 100% progress and FixCompleted events below.
                 if (MissingPermissions.Count == 0)
                 {
-                    return returnMessage;
+                    return result;
                 }
                 else
                 {
@@ -80,26 +80,26 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                     }
 
                     statusMessage = allSuccessful ? "Issue has been resolved" : "Unable to resolve issue";
-                    returnMessage = new TestResult(allSuccessful, statusMessage);
+                    result = new TestResult(allSuccessful, statusMessage);
                 }
             }
             catch (Exception ex)
             {
                 SentryReporter.Instance.Capture(ex);
                 statusMessage = "Unable to resolve issue";
-                returnMessage = new TestResult(false, "Exception");
+                result = new TestResult(false, "Exception");
                 _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
                 TrackException("RunFixAsync", this);
             }
 
             TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, statusMessage, "Fix"));
-            FixCompleted?.Invoke(this, new TestCompletedEventArgs(returnMessage));
-            return returnMessage;
+            FixCompleted?.Invoke(this, new TestCompletedEventArgs(result));
+            return result;
         }
 
         public async Task<TestResult> RunTestAsync()
         {
-            TestResult returnMessage;
+            TestResult result;
             try
             {
                 MissingPermissions.Clear();
@@ -130,24 +130,24 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
 
                 if (MissingPermissions.Count > 0)
                 {
-                    returnMessage = new TestResult(false, "Issues Detected!");
+                    result = new TestResult(false, "Issues Detected!");
                 }
                 else
                 {
-                    returnMessage = new TestResult(true, "No Issues Detected");
+                    result = new TestResult(true, "No Issues Detected");
                 }
             }
             catch (Exception ex)
             {
                 SentryReporter.Instance.Capture(ex);
-                returnMessage = new TestResult(false, "Error while performing check");
+                result = new TestResult(false, "Error while performing check");
                 _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
                 TrackException("RunTestAsync", this);
             }
 
             TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, "Test complete", "Test"));
-            TestCompleted?.Invoke(this, new TestCompletedEventArgs(returnMessage));
-            return returnMessage;
+            TestCompleted?.Invoke(this, new TestCompletedEventArgs(result));
+            return result;
         }
 
         async Task<bool> SetIxneviaDirectories()
@@ -181,12 +181,12 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
             bool isRead = false;
             try
             {
-                DirectoryInfo DirInfo = new DirectoryInfo(DirectoryPath);
-                DirectorySecurity dInfo = DirInfo.GetAccessControl();
+                DirectoryInfo directoryInfo = new DirectoryInfo(DirectoryPath);
+                DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
                 Directory.GetAccessControl(DirectoryPath);
                 // This includes inherited rules, with identities translated to account names where
                 // possible.
-                AuthorizationRuleCollection rules = dInfo.GetAccessRules(true, true,
+                AuthorizationRuleCollection rules = directorySecurity.GetAccessRules(true, true,
                 typeof(NTAccount));
 
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();

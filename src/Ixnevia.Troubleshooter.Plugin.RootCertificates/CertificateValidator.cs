@@ -74,8 +74,8 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
                 {
                     //Applying cert thumbprint same thread will block the main thread
                     //We need to apply different thread using Task.Run
-                    bool result1 = await Task.Run(() => SetRootCertificate(file.FullName));
-                    if (result1 == false)
+                    bool certificateSet = await Task.Run(() => SetRootCertificate(file.FullName));
+                    if (certificateSet == false)
                     {
                         certificatesFailedSetting.Add(file.FullName);
                     }
@@ -106,13 +106,13 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
 
         public async Task<TestResult> RunTestAsync()
         {
-            int _completionFired = 0;
+            int completionFired = 0;
             Action<TestResult, string> fireCompletion = (res, msg) =>
             {
                 // Interlocked.Exchange lets only the first caller through, so the progress and
                 // TestCompleted events fire at most once, whether the background check or the
                 // timeout finishes first.
-                if (System.Threading.Interlocked.Exchange(ref _completionFired, 1) == 0)
+                if (System.Threading.Interlocked.Exchange(ref completionFired, 1) == 0)
                 {
                     TestProgressChanged?.Invoke(this,
                         new TestProgressEventArgs(100, msg, "Test"));
@@ -128,7 +128,7 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
                 // Each run counts into its own list, so a run still going after a timeout cannot
                 // change the count of the next one.
                 var missingThumbprints = new List<string>();
-                TestResult result1;
+                TestResult testResult;
                 string issueDescription = "";
                 try
                 {
@@ -147,12 +147,12 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
                         issueDescription = "Issues Detected!";
                     }
 
-                    result1 = new TestResult(result, issueDescription);
+                    testResult = new TestResult(result, issueDescription);
                 }
                 catch (Exception ex)
                 {
                     SentryReporter.Instance.Capture(ex);
-                    result1 = new TestResult(false, "Issues Detected!");
+                    testResult = new TestResult(false, "Issues Detected!");
                     _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
                     TrackException("RunTestAsync", this);
                     // The progress message becomes empty after an exception, while the result
@@ -160,8 +160,8 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
                     issueDescription = "";
                 }
 
-                fireCompletion(result1, issueDescription);
-                tcs.TrySetResult(result1);
+                fireCompletion(testResult, issueDescription);
+                tcs.TrySetResult(testResult);
             });
 
             // Race against an 8-second timeout so the step can never block

@@ -174,19 +174,19 @@ namespace Ixnevia.Troubleshooter.App.Plugins
             NotifyJobFinished(PluginResult.Fix);
         }
 
-        public void AddToSelection(string pluginController)
+        public void AddToSelection(string pluginName)
         {
-            this._logger.Info("Adding " + pluginController + " to selection ");
-            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginController) is IPluginController pluginHandler)
+            this._logger.Info("Adding " + pluginName + " to selection ");
+            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
             {
                 pluginHandler.IsSelected = true;
             }
         }
 
-        public void RemoveFromSelection(string pluginController)
+        public void RemoveFromSelection(string pluginName)
         {
-            this._logger.Info("Removing " + pluginController + " from selection ");
-            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginController) is IPluginController pluginHandler)
+            this._logger.Info("Removing " + pluginName + " from selection ");
+            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
             {
                 pluginHandler.IsSelected = false;
             }

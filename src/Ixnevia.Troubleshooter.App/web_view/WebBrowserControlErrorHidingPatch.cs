@@ -80,11 +80,11 @@ namespace Ixnevia.Troubleshooter.App.web_view
                 {
                     // Walks a fixed chain of child window classes. If any level is missing, the
                     // handle becomes zero and the lookups that follow it find nothing.
-                    IntPtr yHandle = FindWindowEx(_webBrowserControl.Handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
-                    yHandle = FindWindowEx(yHandle, IntPtr.Zero, "Shell DocObject View", IntPtr.Zero);
-                    yHandle = FindWindowEx(yHandle, IntPtr.Zero, "Internet Explorer_Server", IntPtr.Zero);
-                    yHandle = FindWindowEx(yHandle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
-                    ShowWindow(yHandle, 0);
+                    IntPtr handle = FindWindowEx(_webBrowserControl.Handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
+                    handle = FindWindowEx(handle, IntPtr.Zero, "Shell DocObject View", IntPtr.Zero);
+                    handle = FindWindowEx(handle, IntPtr.Zero, "Internet Explorer_Server", IntPtr.Zero);
+                    handle = FindWindowEx(handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
+                    ShowWindow(handle, 0);
                 }));
         }
     }

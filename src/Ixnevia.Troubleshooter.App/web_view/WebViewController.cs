@@ -196,17 +196,17 @@ namespace Ixnevia.Troubleshooter.App.web_view
             var windowUtilsHandler = new ScriptingObjectUtilsDelegateHandler("");
             // The main control handler gets null as its last argument. Secondary windows get this
             // handler instead, through _mainScriptingControl.
-            var windowOSHandler = new ScriptingObjectControlDelegateHandler(_mainWindow, _mainWindow.WebBrowser,_mainPluginController,null);
+            var windowControlHandler = new ScriptingObjectControlDelegateHandler(_mainWindow, _mainWindow.WebBrowser,_mainPluginController,null);
             // Stored so that windows opened later can reach the main window's control handler.
-            _mainScriptingControl = windowOSHandler;
+            _mainScriptingControl = windowControlHandler;
             var windowWindowHandler =
-                new ScriptingObjectWindowDelegateHandler(_mainWindow.WebBrowser, _mainWindow, windowOSHandler);
+                new ScriptingObjectWindowDelegateHandler(_mainWindow.WebBrowser, _mainWindow, windowControlHandler);
 
             var delegates = new ScriptingObjectDelegates
             {
                 WindowDelegate = windowWindowHandler,
                 UtilsDelegate = windowUtilsHandler,
-                ControlDelegate = windowOSHandler
+                ControlDelegate = windowControlHandler
             };
 
             var result = new ScriptingObjectMain(delegates);
@@ -221,15 +221,15 @@ namespace Ixnevia.Troubleshooter.App.web_view
         private object CreateScriptingObject(WindowWebView window)
         {
             var windowUtilsHandler = new ScriptingObjectUtilsDelegateHandler(string.Empty);
-            var windowOSHandler = new ScriptingObjectControlDelegateHandler(window, window.WebBrowser,_mainPluginController,_mainScriptingControl);
+            var windowControlHandler = new ScriptingObjectControlDelegateHandler(window, window.WebBrowser,_mainPluginController,_mainScriptingControl);
             var windowWindowHandler =
-                 new ScriptingObjectWindowDelegateHandler(window.WebBrowser, window, windowOSHandler);
+                 new ScriptingObjectWindowDelegateHandler(window.WebBrowser, window, windowControlHandler);
 
 
             var delegates = new ScriptingObjectDelegates
             {
                 UtilsDelegate = windowUtilsHandler,
-                ControlDelegate = windowOSHandler,
+                ControlDelegate = windowControlHandler,
                 WindowDelegate = windowWindowHandler
             };
 

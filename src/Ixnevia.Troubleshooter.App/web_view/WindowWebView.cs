@@ -88,7 +88,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
             // The browser stays hidden until DocumentCompleted, so the user never sees a
             // half-loaded page.
             _webBrowser.Visible = false;
-            _webBrowser.Navigate(SetWindowOpenUrl(windowOptions, urlParams));
+            _webBrowser.Navigate(GetWindowOpenUrl(windowOptions, urlParams));
 
             return true;
         }
@@ -168,7 +168,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
         }
 
 #pragma warning disable CS8600 // Converting null literal or possible null value to non-nullable type.
-        private string SetWindowOpenUrl(AppManifestWindow windowInfo, NameValueCollection urlParams)
+        private string GetWindowOpenUrl(AppManifestWindow windowInfo, NameValueCollection urlParams)
         {
             if(urlParams == null)
             {

@@ -86,11 +86,11 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
                 // and later errors are only logged.
                 if (isAsync)
                 {
-                    PerformGetRequestAsync(request, byteArray);
+                    PerformPostRequestAsync(request, byteArray);
                 }
                 else
                 {
-                    PerformGetRequest(request, byteArray);
+                    PerformPostRequest(request, byteArray);
                 }
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
         /// </summary>
         /// <param name="request">sending request</param>
         /// <param name="byteArray">event data</param>
-        private async void PerformGetRequestAsync(HttpWebRequest request, byte[] byteArray)
+        private async void PerformPostRequestAsync(HttpWebRequest request, byte[] byteArray)
         {
             try
             {
@@ -131,7 +131,7 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
         /// </summary>
         /// <param name="request">sending request</param>
         /// <param name="byteArray">event data</param>
-        private void PerformGetRequest(HttpWebRequest request, byte[] byteArray)
+        private void PerformPostRequest(HttpWebRequest request, byte[] byteArray)
         {
             try
             {

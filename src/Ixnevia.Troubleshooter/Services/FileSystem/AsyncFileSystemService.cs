@@ -120,13 +120,13 @@ namespace Ixnevia.Troubleshooter.Services.FileSystem
                                 this._logger.Error(
                                             $"Error while coping file: {file} to: {targetFile}"
                                                 + ex);
-                                var orFilePath = targetFile.FullName + "_bak";
-                                var orfilePath = targetFile.FullName;
-                                _logger.Info($"backing up target file: {targetFile} to: {orFilePath}");
+                                var backupFilePath = targetFile.FullName + "_bak";
+                                var targetFilePath = targetFile.FullName;
+                                _logger.Info($"backing up target file: {targetFile} to: {backupFilePath}");
                                 // MoveTo also repoints targetFile to the "_bak" path, which is why
-                                // the original path was saved in orfilePath first.
-                                targetFile.MoveTo(orFilePath);
-                                file.CopyTo(orfilePath);
+                                // the original path was saved in targetFilePath first.
+                                targetFile.MoveTo(backupFilePath);
+                                file.CopyTo(targetFilePath);
                             }
                             catch (Exception errEx)
                             {

@@ -61,10 +61,10 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
                 512,
                 false);
 
-            LogoutInitialLines();
+            LogInitialLines();
         }
 
-        private void LogoutInitialLines()
+        private void LogInitialLines()
         {
             var version = Assembly.GetEntryAssembly().GetName().Version.ToString();
             this.Info("================== new session ==================");

@@ -143,9 +143,9 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                    + "\"/Update\"";
         }
 
-        private async Task<bool> VerifyAndCleanDir(string kNameOfDownloadPath) {
+        private async Task<bool> VerifyAndCleanDir(string downloadPath) {
             try {
-                var assuredFile = new FileInfo(kNameOfDownloadPath);
+                var assuredFile = new FileInfo(downloadPath);
                 if (!await _fileSystemService.ExistsAsync(assuredFile.Directory)) {
                     await _fileSystemService.CreateDirectory(assuredFile.Directory);
                 }
@@ -153,7 +153,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                 {
                     var backupFileInfo =
                         new FileInfo(
-                            $"{kNameOfDownloadPath}_bak_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+                            $"{downloadPath}_bak_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
                     await _fileSystemService.MoveToAsync(assuredFile, backupFileInfo);
                 }
                 if (await _fileSystemService.ExistsAsync(new DirectoryInfo(kBaseNameOfDownloadPath)))

@@ -61,8 +61,8 @@ namespace Ixnevia.Troubleshooter.Services.TraceLogParser {
                 }
 
 
-                Regex myRegEx1 = new Regex(@"(.+?) (\[^\]*|\S*)\s\((.*)\)\s\[(.*?)\]\[(.*?)\]\s(.*)\s\-\s(.*)");
-                var matches = myRegEx1.Matches(CurrentLine);
+                Regex traceLinePattern = new Regex(@"(.+?) (\[^\]*|\S*)\s\((.*)\)\s\[(.*?)\]\[(.*?)\]\s(.*)\s\-\s(.*)");
+                var matches = traceLinePattern.Matches(CurrentLine);
                 if (matches.Count == 0 || matches[0].Groups.Count == 0)
                 {
                     return new LogComponents(currentLine);

@@ -10,15 +10,11 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper.EventArgs
         private readonly long _bytesCompleted;
         private readonly long _bytesTotal;
 
-        /// <summary>
-        /// The second argument ends up in BytesDownloaded and the third in TotalBytesToDownload,
-        /// matching the caller's order of bytes read, then content length.
-        /// </summary>
         public CronetDownloadProgressChangedEventArgs(int progressPercentage,
-            long bytesTotal, long bytesCompleted) : base(progressPercentage, null)
+            long bytesCompleted, long bytesTotal) : base(progressPercentage, null)
         {
-            this._bytesCompleted = bytesTotal;
-            this._bytesTotal = bytesCompleted;
+            this._bytesCompleted = bytesCompleted;
+            this._bytesTotal = bytesTotal;
         }
 
         public long BytesDownloaded => this._bytesCompleted;

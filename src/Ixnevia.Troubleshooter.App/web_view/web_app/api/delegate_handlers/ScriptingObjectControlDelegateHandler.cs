@@ -155,14 +155,14 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
             this._pluginsController.FixSelectedIssues();
         }
 
-        public void AddToSelection(string pluginController)
+        public void AddToSelection(string pluginName)
         {
-            this._pluginsController.AddToSelection(pluginController);
+            this._pluginsController.AddToSelection(pluginName);
         }
 
-        public void RemoveFromSelection(string pluginController)
+        public void RemoveFromSelection(string pluginName)
         {
-            this._pluginsController.RemoveFromSelection(pluginController);
+            this._pluginsController.RemoveFromSelection(pluginName);
         }
 
         public void RetestForIssues()

@@ -13,11 +13,11 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegates
         void RetestForIssues();
 
         /// <summary>
-        /// Takes the controller identifier the script side sent back.
+        /// Takes the plug-in name the script side sent back.
         /// </summary>
-        void AddToSelection(string pluginController);
+        void AddToSelection(string pluginName);
 
-        void RemoveFromSelection(string PluginController);
+        void RemoveFromSelection(string pluginName);
 
         void FixIssues();
 
