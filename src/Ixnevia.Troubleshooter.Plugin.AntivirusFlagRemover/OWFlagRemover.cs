@@ -176,7 +176,7 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
             // "Anti-virus.CheckForAntivirusOwFlags".
             var pluginName = sender.Name.Replace(' ', '-');
             var trackedLocation = $"{pluginName}.{component}";
-            _analyticsService.SendAnalytics(400020, trackedLocation, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, trackedLocation, true);
         }
     }
 }

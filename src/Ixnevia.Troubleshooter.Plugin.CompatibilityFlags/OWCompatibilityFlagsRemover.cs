@@ -184,7 +184,7 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
             // For example, "Windows Compatibility Mode" and "RunTestAsync" give
             // "Windows-Compatibility-Mode.RunTestAsync".
             var locationOfError = sender.Name.Replace(' ', '-') + "." + component;
-            _analyticsService.SendAnalytics(400020, locationOfError, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, locationOfError, true);
         }
     }
 }

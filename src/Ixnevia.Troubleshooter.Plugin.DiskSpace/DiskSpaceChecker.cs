@@ -259,7 +259,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
         {
             // Spaces in the plugin name become hyphens in the analytics agent.
             var analyticsAgent = $"{sender.Name.Replace(' ', '-')}.{component}";
-            _analyticsService.SendAnalytics(400020, analyticsAgent, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, analyticsAgent, true);
         }
         #endregion
     }

@@ -187,7 +187,7 @@ namespace Ixnevia.Troubleshooter.Plugin.ElectronApps
             // Example: "Installed Electron Apps" and RunTestAsync give
             // "Installed-Electron-Apps.RunTestAsync".
             string source = sender.Name.Replace(' ', '-');
-            _analyticsService.SendAnalytics(400020, $"{source}.{component}", true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, $"{source}.{component}", true);
         }
     }
 }

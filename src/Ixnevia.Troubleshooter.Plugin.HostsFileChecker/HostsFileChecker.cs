@@ -111,7 +111,7 @@ namespace Ixnevia.Troubleshooter.Plugin.HostsFileChecker
             {
                 SentryReporter.Instance.Capture(exception);
                 _logger.Error($"{"Error while performing check"} - {Name} - {exception}");
-                _analyticsService.SendAnalytics(400020, Name.Replace(' ', '-') + ".RunTestAsync", true);
+                _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, Name.Replace(' ', '-') + ".RunTestAsync", true);
                 var err = new TestResult(false, "Error while performing check");
                 TestCompleted?.Invoke(this, new TestCompletedEventArgs(err));
                 return err;
@@ -158,7 +158,7 @@ namespace Ixnevia.Troubleshooter.Plugin.HostsFileChecker
             {
                 SentryReporter.Instance.Capture(exception);
                 _logger.Error($"{"Unable to resolve issue"} - {Name} - {exception}");
-                _analyticsService.SendAnalytics(400020, Name.Replace(' ', '-') + ".RunFixAsync", true);
+                _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, Name.Replace(' ', '-') + ".RunFixAsync", true);
                 var err = new TestResult(false, "Unable to resolve issue");
                 FixCompleted?.Invoke(this, new TestCompletedEventArgs(err));
                 return err;

@@ -261,7 +261,7 @@ namespace Ixnevia.Troubleshooter.Plugin.MachineConfig
             // For example, Name ".NET Framework Integrity" and component "TestConfigFileAsync"
             // give ".NET-Framework-Integrity.TestConfigFileAsync".
             string source = sender.Name.Replace(' ', '-') + "." + component;
-            _analyticsService.SendAnalytics(400020, source, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, source, true);
         }
     }
 }

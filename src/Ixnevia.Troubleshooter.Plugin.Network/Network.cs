@@ -230,7 +230,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
             // For example, "Network Connection" and "RunTestAsync" give
             // "Network-Connection.RunTestAsync".
             string action = sender.Name.Replace(' ', '-') + "." + component;
-            _analyticsService.SendAnalytics(400020, action, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, action, true);
         }
     }
 }

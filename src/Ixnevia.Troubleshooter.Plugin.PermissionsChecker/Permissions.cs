@@ -255,7 +255,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
             // For example, "Permissions checker" and "RunTestAsync" give
             // "Permissions-checker.RunTestAsync".
             string issueName = sender.Name.Replace(' ', '-') + "." + component;
-            _analyticsService.SendAnalytics(400020, issueName, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, issueName, true);
         }
 
         bool SetFolderPermissions(PathRules pathRule)

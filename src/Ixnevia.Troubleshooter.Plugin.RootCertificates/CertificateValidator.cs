@@ -256,7 +256,7 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
             // Spaces in Name become dashes, giving for example
             // "Certificate-Validator.RunFixAsync".
             string eventLabel = sender.Name.Replace(' ', '-') + "." + component;
-            _analyticsService.SendAnalytics(400020, eventLabel, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, eventLabel, true);
         }
     }
 }

@@ -192,7 +192,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
             var action = sender.Name.Replace(' ', '-') + '.' + component;
 
             // Report exception.
-            _analyticsService.SendAnalytics(400020, action, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, action, true);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
     {
         private const string kWebView2Guid = "{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
         private const string kBootstrapperUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
-        private const int kExceptionAnalyticsId = 400020;
+        private const int kExceptionAnalyticsId = AnalyticsEventIds.ERROR_INTERNAL;
 
         private readonly ILoggerService _logger;
         private readonly IAnalyticsService _analyticsService;

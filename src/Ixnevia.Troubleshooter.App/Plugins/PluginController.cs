@@ -5,6 +5,7 @@ using Ixnevia.Troubleshooter.Plugin;
 using Ixnevia.Troubleshooter.Plugin.Event;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Services;
+using Ixnevia.Troubleshooter.Services.Analytics;
 
 namespace Ixnevia.Troubleshooter.App.Plugins
 {
@@ -241,13 +242,13 @@ namespace Ixnevia.Troubleshooter.App.Plugins
             // Spaces become dashes and the outcome is appended, e.g. "Disk Check" passing gives
             // "Disk-Check.True".
             var component = $"{((ITroubleshooterPlugin)sender).Name.Replace(' ', '-')}.{e.TestResult.Success}";
-            _analyticsService.SendAnalytics(400017, component, true);
+            _analyticsService.SendAnalytics((int)TrackingKinds.Test, component, true);
         }
 
         private void PerformFixTrackingEvent(object sender, TestCompletedEventArgs e)
         {
             var component = $"{((ITroubleshooterPlugin)sender).Name.Replace(' ', '-')}.{e.TestResult.Success}";
-            _analyticsService.SendAnalytics(400018, component, true);
+            _analyticsService.SendAnalytics((int)TrackingKinds.Fix, component, true);
         }
 
         private void SendResultToLogger(string message, object sender, TestCompletedEventArgs e)
@@ -271,7 +272,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
             // E.g. "Disk Check" failing on test gives "Disk-Check.buttonTest_Click".
             var componentName = $"{sender.Name.Replace(' ', '-')}.{component}";
 
-            _analyticsService.SendAnalytics(400020, componentName, true);
+            _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, componentName, true);
         }
     }
 }

@@ -84,7 +84,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
                     handle = FindWindowEx(handle, IntPtr.Zero, "Shell DocObject View", IntPtr.Zero);
                     handle = FindWindowEx(handle, IntPtr.Zero, "Internet Explorer_Server", IntPtr.Zero);
                     handle = FindWindowEx(handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
-                    ShowWindow(handle, 0);
+                    ShowWindow(handle, (int)ShowState.SW_HIDE);
                 }));
         }
     }

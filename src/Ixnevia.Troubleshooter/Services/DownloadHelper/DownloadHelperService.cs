@@ -3,6 +3,7 @@ using CronetSharp.Cronet;
 using CronetSharp.Cronet.Bin;
 using Ixnevia.Troubleshooter.Plugin;
 using Ixnevia.Troubleshooter.Plugin.Services;
+using Ixnevia.Troubleshooter.Services.Analytics;
 using Ixnevia.Troubleshooter.Services.DownloadHelper.EventArgs;
 using System;
 using System.ComponentModel;
@@ -57,7 +58,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
                                     var errorMsg = (args.Error.InnerException?.Message ?? args.Error.Message) ?? "";
                                     errorMsg = errorMsg.Replace(' ', '-');
                                     errorMsg = errorMsg.Replace('.', '_');
-                                    this._trackingService.SendAnalytics(400049, errorMsg, true);
+                                    this._trackingService.SendAnalytics((int)TrackingKinds.SetupDownloadFailed, errorMsg, true);
                                 }
 
                                 var result = args.Error == null;
