@@ -87,7 +87,7 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
             {
                 SentryReporter.Instance.Capture(e);
                 testResult = new TestResult(false, "Unable to resolve issue");
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {e} ");
+                _logger.Error($"Unable to resolve issue - {Name} - {e} ");
                 TrackException(nameof(FixAntivirusOwFlags), this);
                 return testResult;
             }
@@ -143,7 +143,7 @@ namespace Ixnevia.Troubleshooter.Plugin.AntivirusFlagRemover
             {
                 SentryReporter.Instance.Capture(e);
                 testResult = new TestResult(false, "Error while performing check");
-                _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
+                _logger.Error($"Error while performing check - {Name} - {e} ");
                 TrackException(nameof(CheckForAntivirusOwFlags), this);
                 return testResult;
             }

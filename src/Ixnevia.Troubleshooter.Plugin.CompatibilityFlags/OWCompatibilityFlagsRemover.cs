@@ -92,7 +92,7 @@ namespace Ixnevia.Troubleshooter.Plugin.CompatibilityFlags
             catch (Exception e)
             {
                 SentryReporter.Instance.Capture(e);
-                _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
+                _logger.Error($"Error while performing check - {Name} - {e} ");
                 result = new TestResult(false, "Error while performing check");
                 TrackException("RunTestAsync", this);
             }

@@ -170,7 +170,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DiskSpace
                 SentryReporter.Instance.Capture(e);
 
                 // Log exception
-                _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
+                _logger.Error($"Error while performing check - {Name} - {e} ");
                 // With "Disk Space" as the name, this sends the agent "Disk-Space.RunTestAsync".
                 TrackException("RunTestAsync", this);
                 testResult = new TestResult(false, "Error while performing check");

@@ -78,7 +78,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             {
                 SentryReporter.Instance.Capture(e);
                 result = new TestResult(false, "Exception occurred");
-                _logger.Error($"{"Error while performing check"} - {this.Name} - {e} ");
+                _logger.Error($"Error while performing check - {this.Name} - {e} ");
                 TrackException(nameof(RunTestAsync), this);
             }
             // Progress always ends at 100 and the completion event always fires, even after an
@@ -132,7 +132,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
             {
                 SentryReporter.Instance.Capture(e);
                 result = new TestResult(false, e.Message);
-                _logger.Error($"{"Unable to resolve issue"} - {this.Name} - {e} ");
+                _logger.Error($"Unable to resolve issue - {this.Name} - {e} ");
                 TrackException(nameof(RunFixAsync), this);
             }
             TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, "Fix complete", "Fix"));
@@ -245,8 +245,7 @@ namespace Ixnevia.Troubleshooter.Plugin.DotNetAssemblies
 
         private async Task<bool> IsAssemblyFound(KeyValuePair<string, string> filePair)
         {
-            var je = Path.Combine(kPathToAssemblies, filePair.Value); 
-            FileInfo file = new FileInfo(je);
+            FileInfo file = new FileInfo(Path.Combine(kPathToAssemblies, filePair.Value));
             var dirExists = await _fileSystemService.ExistsAsync(file.Directory);
             var fileExists = await _fileSystemService.ExistsAsync(file);
             // A missing folder or a missing file counts as missing, and the file name alone is

@@ -103,7 +103,7 @@ namespace Ixnevia.Troubleshooter.Plugin.ElectronApps
                 catch (Exception ex)
                 {
                     SentryReporter.Instance.Capture(ex);
-                    _logger.Error($"{"Error while performing check"} - {Name} - {ex}");
+                    _logger.Error($"Error while performing check - {Name} - {ex}");
                     result = new TestResult(true, "Unable to detect Electron apps");
                     TrackException(nameof(RunTestAsync), this);
                 }

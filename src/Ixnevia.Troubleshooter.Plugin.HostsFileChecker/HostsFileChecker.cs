@@ -110,7 +110,7 @@ namespace Ixnevia.Troubleshooter.Plugin.HostsFileChecker
             catch (Exception exception)
             {
                 SentryReporter.Instance.Capture(exception);
-                _logger.Error($"{"Error while performing check"} - {Name} - {exception}");
+                _logger.Error($"Error while performing check - {Name} - {exception}");
                 _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, Name.Replace(' ', '-') + ".RunTestAsync", true);
                 var err = new TestResult(false, "Error while performing check");
                 TestCompleted?.Invoke(this, new TestCompletedEventArgs(err));
@@ -157,7 +157,7 @@ namespace Ixnevia.Troubleshooter.Plugin.HostsFileChecker
             catch (Exception exception)
             {
                 SentryReporter.Instance.Capture(exception);
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {exception}");
+                _logger.Error($"Unable to resolve issue - {Name} - {exception}");
                 _analyticsService.SendAnalytics(AnalyticsEventIds.ERROR_INTERNAL, Name.Replace(' ', '-') + ".RunFixAsync", true);
                 var err = new TestResult(false, "Unable to resolve issue");
                 FixCompleted?.Invoke(this, new TestCompletedEventArgs(err));

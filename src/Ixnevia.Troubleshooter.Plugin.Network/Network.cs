@@ -126,7 +126,7 @@ namespace Ixnevia.Troubleshooter.Plugin.Network
             {
                 SentryReporter.Instance.Capture(ex);
                 testResult = new TestResult(false, "Error while performing check");
-                _logger.Error($"{ "Error while performing check"} - {Name} - {ex} ");
+                _logger.Error($"Error while performing check - {Name} - {ex} ");
                 TrackException(nameof(RunTestAsync), this);
             }
 

@@ -88,7 +88,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                 SentryReporter.Instance.Capture(ex);
                 statusMessage = "Unable to resolve issue";
                 result = new TestResult(false, "Exception");
-                _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
+                _logger.Error($"Error while performing check - {Name} - {ex} ");
                 TrackException("RunFixAsync", this);
             }
 
@@ -141,7 +141,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
             {
                 SentryReporter.Instance.Capture(ex);
                 result = new TestResult(false, "Error while performing check");
-                _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
+                _logger.Error($"Error while performing check - {Name} - {ex} ");
                 TrackException("RunTestAsync", this);
             }
 
@@ -223,7 +223,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
                 // An unreadable ACL counts as missing permission, but no rule is recorded for it,
                 // so the fix has nothing to change there.
                 SentryReporter.Instance.Capture(ex);
-                _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
+                _logger.Error($"Error while performing check - {Name} - {ex} ");
                 TrackException("DirectoryHasPermission", this);
                 return false;
             }
@@ -233,7 +233,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PermissionsChecker
 
         async Task<string> GetOwDirectoryPath()
         {
-            return await GetRegistryValueFromLocalMachine($"InstallFolder");
+            return await GetRegistryValueFromLocalMachine("InstallFolder");
         }
 
         private async Task<string> GetRegistryValueFromLocalMachine(string ValueName)

@@ -89,7 +89,7 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
             {
                 SentryReporter.Instance.Capture(ex);
                 result = new TestResult(false, "Unable to resolve issue");
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {ex} ");
+                _logger.Error($"Unable to resolve issue - {Name} - {ex} ");
                 TrackException("RunFixAsync", this);
             }
 
@@ -153,7 +153,7 @@ namespace Ixnevia.Troubleshooter.Plugin.RootCertificates
                 {
                     SentryReporter.Instance.Capture(ex);
                     testResult = new TestResult(false, "Issues Detected!");
-                    _logger.Error($"{"Error while performing check"} - {Name} - {ex} ");
+                    _logger.Error($"Error while performing check - {Name} - {ex} ");
                     TrackException("RunTestAsync", this);
                     // The progress message becomes empty after an exception, while the result
                     // still carries "Issues Detected!".

@@ -74,7 +74,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
                 }
                 else
                 {
-                    _logger.Info($"File Found, https://aka.ms/vs/17/release/vc_redist.x64.exe");
+                    _logger.Info("File Found, https://aka.ms/vs/17/release/vc_redist.x64.exe");
                     return await RunExecutableAndHandleExitCode();
                 }          
 
@@ -126,7 +126,7 @@ namespace Ixnevia.Troubleshooter.Plugin.VCRedistChecker
                 {
                     SentryReporter.Instance.Capture(e);
                     testResult = new TestResult(false, e.Message);
-                    _logger.Error($"{"Error while performing check"} - {this.Name} - {e} ");
+                    _logger.Error($"Error while performing check - {this.Name} - {e} ");
                     TrackException("RunTestAsync", this);
 
                 }

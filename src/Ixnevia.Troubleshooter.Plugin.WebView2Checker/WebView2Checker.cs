@@ -64,7 +64,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
                 catch (Exception ex)
                 {
                     SentryReporter.Instance.Capture(ex);
-                    _logger.Error($"{"Error while performing check"} - {Name} - {ex}");
+                    _logger.Error($"Error while performing check - {Name} - {ex}");
                     TrackException(nameof(RunTestAsync));
                     result = new TestResult(false, "Error while performing check");
                 }
@@ -140,11 +140,10 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
 
         private static bool IsWebView2Installed()
         {
-            const string clientGuid = kWebView2Guid;
             string[] registryPaths =
             {
-                $@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{clientGuid}",
-                $@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{clientGuid}"
+                $@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{kWebView2Guid}",
+                $@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{kWebView2Guid}"
             };
 
             // Check HKLM
@@ -157,7 +156,7 @@ namespace Ixnevia.Troubleshooter.Plugin.WebView2Checker
             }
 
             // Check HKCU
-            using (var key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\EdgeUpdate\Clients\{clientGuid}"))
+            using (var key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\EdgeUpdate\Clients\{kWebView2Guid}"))
             {
                 if (IsValidKey(key)) return true;
             }

@@ -85,7 +85,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
                         lastPlugins.Add(plugin);
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     SentryReporter.Instance.Capture(ex);
                     this._logger.Error($"Failed Test operation: {plugin.Plugin.Name} {ex.ToString()}");
@@ -119,7 +119,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
                     _logger.Info("Last Tests completed");
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 SentryReporter.Instance.Capture(ex);
                 this._logger.Error($"Failed Test Job WhenAll: {ex.ToString()}");
@@ -134,7 +134,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
         {
             NotifyJobStarted("Fix");
             this._logger.Info("Starting Fixes");
-            var fixTasks = new List<System.Threading.Tasks.Task>();
+            var fixTasks = new List<Task>();
             var selectedTroubleshooters = GetSelectedTroubleshooters();
 
             foreach (var plugin in selectedTroubleshooters)
@@ -145,8 +145,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
                     {
                         if (plugin.RequiresFix)
                         {
-                            string strFixStart = plugin.Plugin.Name + " Fix start";
-                            this._logger.Info(strFixStart);
+                            this._logger.Info(plugin.Plugin.Name + " Fix start");
                             fixTasks.Add(fixablePlugin.RunFixAsync());
                         }
                     }
@@ -177,7 +176,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
         public void AddToSelection(string pluginName)
         {
             this._logger.Info("Adding " + pluginName + " to selection ");
-            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
+            if (this._pluginsControllers.First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
             {
                 pluginHandler.IsSelected = true;
             }
@@ -186,7 +185,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
         public void RemoveFromSelection(string pluginName)
         {
             this._logger.Info("Removing " + pluginName + " from selection ");
-            if (this._pluginsControllers.OfType<IPluginController>().First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
+            if (this._pluginsControllers.First(x => x.Plugin.Name == pluginName) is IPluginController pluginHandler)
             {
                 pluginHandler.IsSelected = false;
             }
@@ -220,7 +219,7 @@ namespace Ixnevia.Troubleshooter.App.Plugins
             }
         }
 
-        private IEnumerable<IPluginController> GetSelectedTroubleshooters() => _pluginsControllers.OfType<IPluginController>().Where(x => x.IsSelected);
+        private IEnumerable<IPluginController> GetSelectedTroubleshooters() => _pluginsControllers.Where(x => x.IsSelected);
 
         private void clearSelection()
         {

@@ -209,8 +209,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
                 ControlDelegate = windowControlHandler
             };
 
-            var result = new ScriptingObjectMain(delegates);
-            return result;
+            return new ScriptingObjectMain(delegates);
         }
 
         /// <summary>

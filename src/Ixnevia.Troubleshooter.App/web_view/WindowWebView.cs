@@ -110,8 +110,6 @@ namespace Ixnevia.Troubleshooter.App.web_view
         {
             Visible = false;
 
-            Icon IconToSet;
-
             try
             {
                 // The background is set to the transparency key, so the form's background areas
@@ -155,8 +153,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
             {
                 try
                 {
-                    IconToSet = new Icon(windowInfo.IconFile);
-                    Icon = IconToSet;
+                    Icon = new Icon(windowInfo.IconFile);
                 }
                 catch (Exception ex)
                 {
@@ -260,7 +257,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
                 Hide();
                 _webBrowser.Visible = false;
 
-                _logger.Error($"failed to load app - navigation error: ");
+                _logger.Error("failed to load app - navigation error: ");
 
                 if (_delegate != null)
                 {
@@ -303,7 +300,7 @@ namespace Ixnevia.Troubleshooter.App.web_view
             Controls.Add(_webBrowser);
             this.DoubleBuffered = true;
             FormBorderStyle = FormBorderStyle.None;
-            Icon = ((Icon)(resources.GetObject("$this.Icon")));
+            Icon = (Icon)resources.GetObject("$this.Icon");
             MaximizeBox = false;
             Name = "WindowWebView";
             StartPosition = FormStartPosition.CenterScreen;

@@ -73,7 +73,7 @@ namespace Ixnevia.Troubleshooter.Services.Analytics
                     }
                 }
 
-                var request = (WebRequest.Create(i_URL)) as HttpWebRequest;
+                var request = WebRequest.Create(i_URL) as HttpWebRequest;
                 request.Timeout = i_Timeout;
                 request.Method = "POST";
                 var byteArray = Encoding.UTF8.GetBytes(i_Data);

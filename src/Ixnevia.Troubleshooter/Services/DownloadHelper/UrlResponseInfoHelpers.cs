@@ -13,9 +13,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
         {
             foreach (var header in headers)
             {
-                var MyStringComparison = StringComparison.InvariantCultureIgnoreCase;
-                var isContentLengthHeader = header.Name.Equals(headerName, MyStringComparison);
-                if (isContentLengthHeader)
+                if (header.Name.Equals(headerName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return header;
                 }

@@ -48,8 +48,7 @@ namespace Ixnevia.Troubleshooter.Services.DownloadHelper
 
         void IDownloadFileAsyncCallbacksDelegate.OnProgress(CronetDownloadProgressChangedEventArgs args)
         {
-            var handler = this.DownloadProgressChanged;
-            handler?.Invoke(this, args);
+            this.DownloadProgressChanged?.Invoke(this, args);
         }
 
         void IDownloadFileAsyncCallbacksDelegate.OnCompleted(AsyncCompletedEventArgs args)

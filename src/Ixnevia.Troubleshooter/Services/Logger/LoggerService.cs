@@ -49,9 +49,7 @@ namespace Ixnevia.Troubleshooter.Services.Logger {
             }
 
             var logFileName = nameOfFile + ".log";
-            FileStream logFile = null;
-
-            logFile = new FileStream(
+            var logFile = new FileStream(
                 logPath + "\\" + logFileName,
                 FileMode.CreateNew);
 

@@ -86,7 +86,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                   "Setup downloaded", 
                   "Fix"));
 
-              _logger.Info($"Extracting Setup");
+              _logger.Info("Extracting Setup");
 
                 var extractSuccessful = await _zipHelper.UnpackWith7z(
                     kNameOfDownloadPath ,
@@ -103,7 +103,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
                 var IxneviaSetupExists = await _fileSystemService.ExistsAsync(new FileInfo(kNameOfSetupExe));
                 if (!IxneviaSetupExists)
                 {
-                    _logger.Error($"unable to find Ixnevia setup");
+                    _logger.Error("unable to find Ixnevia setup");
                     return new Tuple<bool, string>(false, FinishFailReasons.unzipedFileNotFound.ToString());
                 }
 
@@ -123,7 +123,7 @@ namespace Ixnevia.Troubleshooter.Services.SetupRunner {
 
                 if (exitCode != 0)
                 {
-                    _logger.Error($"Failed running Ixnevia setup");
+                    _logger.Error("Failed running Ixnevia setup");
                     return new Tuple<bool, string>(false, FinishFailReasons.FailedRunningSetup.ToString());
                 }
 

@@ -93,14 +93,13 @@ namespace Ixnevia.Troubleshooter.App.web_view.web_app.api.delegate_handlers
         public bool OnQueryClosing(out bool queryUser)
         {
             queryUser = true;
-            var result = true;
 
             if (_disableUserQueryOnClosing)
             {
                 queryUser = false;
             }
 
-            return result;
+            return true;
         }
 
         public void OnBeforeClosing()
